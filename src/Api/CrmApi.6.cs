@@ -1,0 +1,5 @@
+namespace WaCrm.Api.Api;
+
+public static partial class CrmApi
+{
+}
