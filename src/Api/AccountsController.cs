@@ -8,13 +8,6 @@ using WaCrm.Domain.Entities;
 
 namespace WaCrm.Api.Api;
 
-public record AccountInput(
-    string Name,
-    string? Color = null,
-    int? DailyLimit = null,
-    bool? IsDefault = null,
-    bool? Enabled = null);
-
 /// <summary>
 /// Multi-WhatsApp account management. Each account is tied to an isolated
 /// Baileys session (keyed by session_id) and may carry its own proxy.

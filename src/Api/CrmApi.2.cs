@@ -135,6 +135,12 @@ public static partial class CrmApi
         }));
     }
 
+    /// <summary>State of the CSV import's column lookup: the header row's names.</summary>
+    private struct jo
+    {
+        public List<string> head;
+    }
+
     [Serializable]
     private sealed partial class Handlers
     {

@@ -15,6 +15,9 @@ public static partial class CrmApi
 {
     public static void Map(WebApplication app)
     {
+        var api = app.MapGroup("/api");
+        NumbersApi.Map(api);
+
         /* ===================== CONTACTS ===================== */
         app.MapGet("/api/contacts", async ([AsParameters] ContactQuery q, CrmDb db) =>
         {
@@ -307,3 +310,6 @@ public static partial class CrmApi
         }).RequireAuthorization();
     }
 }
+
+/// <summary>Query string of GET /api/contacts.</summary>
+public record ContactQuery(string? Search, string? Stage, string? Tag, string? Type, bool? UnreadOnly, int? Limit);

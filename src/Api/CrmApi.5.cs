@@ -10,11 +10,8 @@ using QRCoder;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.HttpOverrides;
 using WaCrm.Api.Data;
-using WaCrm.Api.Hubs;
 using WaCrm.Api.Services;
-using WaCrm.Api.Services.Dto;
-using static WaCrm.Api.Services.Dto.DtoMappers;
-using static WaCrm.Api.Services.RequestParsers;
+using static WaCrm.Api.Services.Dto;
 
 namespace WaCrm.Api.Api;
 
@@ -22,7 +19,7 @@ public static partial class CrmApi
 {
     /// <summary>Pipeline/team metrics. Headline "today" + 7-day trend are computed in the workspace timezone
     /// and converted to UTC bounds for the query; the timestamps returned are unchanged instants.</summary>
-    public static async Task<object> GetDashboard(AppDb db, SettingsStore ss)
+    public static async Task<object> GetDashboard(CrmDb db, SettingsService ss)
     {
         TimeZoneInfo tz;
         // An unknown or invalid time zone id falls back to the server's local zone instead of

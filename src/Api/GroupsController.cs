@@ -5,13 +5,6 @@ using WaCrm.Domain.Entities;
 
 namespace WaCrm.Api.Api;
 
-public record GroupImportInput(
-    string GroupId,
-    long? AccountId = null,
-    string? Tag = null,
-    string? Stage = null,
-    bool? IncludeAdminsOnly = null);
-
 /// <summary>
 /// Group endpoints (/api/groups + group import).
 /// </summary>

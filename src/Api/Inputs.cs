@@ -18,3 +18,17 @@ public record RuleTestInput(string Text, bool FirstMessage);
 public record ApiKeyInput(string Name);
 
 public record ImportInput(string Csv, string? Tag);
+
+public record AccountInput(
+    string Name,
+    string? Color = null,
+    int? DailyLimit = null,
+    bool? IsDefault = null,
+    bool? Enabled = null);
+
+public record GroupImportInput(
+    string GroupId,
+    long? AccountId = null,
+    string? Tag = null,
+    string? Stage = null,
+    bool? IncludeAdminsOnly = null);

@@ -184,6 +184,7 @@ public class Contact : ITenantOwned
     [MaxLength(60)] public string? Source { get; set; }
     [MaxLength(120)] public string? ExternalRef { get; set; }  // your own order / ticket id
     public bool IsGroup { get; set; }
+    public bool IsBusiness { get; set; }                // set by the contacts sync
     public bool OptOut { get; set; }
     public bool BotPaused { get; set; }                 // human took over
     public DateTime? BotPausedUntil { get; set; }
@@ -278,5 +279,169 @@ public class Document : ITenantOwned
     public long Size { get; set; }
     public string? Keywords { get; set; }
     public int SendCount { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+}
+
+/// <summary>Every row that belongs to one workspace; the query filter and StampTenant key on it.</summary>
+public interface ITenantOwned { long TenantId { get; set; } }
+
+/// <summary>One workspace: the desktop edition has exactly one, SaaS one per customer.</summary>
+public class Tenant
+{
+    public long Id { get; set; }
+    [MaxLength(160)] public string Name { get; set; } = "";
+    [MaxLength(40)] public string Plan { get; set; } = "trial";
+    public bool Active { get; set; } = true;
+    public int MaxNumbers { get; set; } = 1;
+    public int MaxDailyMessages { get; set; } = 1000;
+    public DateTime? TrialEndsAt { get; set; }
+    public string? Notes { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+}
+
+public class AppUser : ITenantOwned
+{
+    public long Id { get; set; }
+    public long TenantId { get; set; }
+    [MaxLength(160)] public string Email { get; set; } = "";
+    [MaxLength(160)] public string Name { get; set; } = "";
+    [MaxLength(20)] public string Role { get; set; } = "agent";   // owner|admin|agent
+    public string PasswordHash { get; set; } = "";
+    public bool IsSuperAdmin { get; set; }
+    public bool Active { get; set; } = true;
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+}
+
+public class FollowUp : ITenantOwned
+{
+    public long Id { get; set; }
+    public long TenantId { get; set; }
+    public long ContactId { get; set; }
+    public Contact? Contact { get; set; }
+    public DateTime DueAt { get; set; }
+    public string Message { get; set; } = "";
+    public long? DocumentId { get; set; }
+    public bool UseAi { get; set; }
+    public string? Note { get; set; }
+    [MaxLength(20)] public string Status { get; set; } = "pending";  // pending|sent|failed|cancelled
+    public bool CancelOnReply { get; set; } = true;
+    [MaxLength(20)] public string Origin { get; set; } = "manual";   // manual|sequence|ai|api
+    public long? SequenceId { get; set; }
+    public int? SequenceStep { get; set; }
+    public DateTime? SentAt { get; set; }
+    public string? Error { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+}
+
+public class Sequence : ITenantOwned
+{
+    public long Id { get; set; }
+    public long TenantId { get; set; }
+    [MaxLength(120)] public string Name { get; set; } = "";
+    public bool Enabled { get; set; } = true;
+    public bool StopOnReply { get; set; } = true;
+    public List<SequenceStep> Steps { get; set; } = new();
+}
+
+public class SequenceStep
+{
+    public long Id { get; set; }
+    public long SequenceId { get; set; }
+    public int Order { get; set; }
+    /// <summary>Hours after the previous step (or enrolment for the first).</summary>
+    public double DelayHours { get; set; }
+    public string Message { get; set; } = "";
+    public long? DocumentId { get; set; }
+    public bool UseAi { get; set; }
+}
+
+public class Template : ITenantOwned
+{
+    public long Id { get; set; }
+    public long TenantId { get; set; }
+    [MaxLength(120)] public string Title { get; set; } = "";
+    public string Body { get; set; } = "";
+    [MaxLength(60)] public string? Category { get; set; }
+    [MaxLength(30)] public string? Shortcut { get; set; }
+}
+
+public class Broadcast : ITenantOwned
+{
+    public long Id { get; set; }
+    public long TenantId { get; set; }
+    [MaxLength(120)] public string Name { get; set; } = "";
+    public string Message { get; set; } = "";
+    public long? DocumentId { get; set; }
+    [MaxLength(60)] public string? TagFilter { get; set; }
+    [MaxLength(40)] public string? StageFilter { get; set; }
+    public bool OnlyEngaged { get; set; } = true;
+    public long? AccountId { get; set; }
+    [MaxLength(20)] public string Status { get; set; } = "draft";   // draft|scheduled|running|paused|done|cancelled
+    public int Total { get; set; }
+    public int Sent { get; set; }
+    public int Failed { get; set; }
+    public int MinDelaySeconds { get; set; } = 20;
+    public int MaxDelaySeconds { get; set; } = 60;
+    public int BatchSize { get; set; } = 25;
+    public int BatchPauseMinutes { get; set; } = 10;
+    public int DailyCap { get; set; } = 200;                        // 0 = no cap
+    [MaxLength(5)] public string? WindowStart { get; set; }         // HH:mm, workspace time zone
+    [MaxLength(5)] public string? WindowEnd { get; set; }
+    public DateTime? ScheduledAt { get; set; }
+    public DateTime? StartedAt { get; set; }
+    public DateTime? NextSendAt { get; set; }
+    public DateTime? FinishedAt { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+}
+
+public class BroadcastRecipient
+{
+    public long Id { get; set; }
+    public long BroadcastId { get; set; }
+    public long ContactId { get; set; }
+    public Contact Contact { get; set; } = null!;
+    [MaxLength(20)] public string Status { get; set; } = "pending";  // pending|sent|failed|skipped
+    public DateTime? SentAt { get; set; }
+    public string? Error { get; set; }
+}
+
+public class Setting : ITenantOwned
+{
+    public long TenantId { get; set; }
+    [MaxLength(60)] public string Key { get; set; } = "";
+    public string Value { get; set; } = "";
+}
+
+public class ApiKey : ITenantOwned
+{
+    public long Id { get; set; }
+    public long TenantId { get; set; }
+    [MaxLength(120)] public string Name { get; set; } = "";
+    [MaxLength(64)] public string KeyHash { get; set; } = "";       // sha-256 hex; the raw key is never stored
+    public bool Revoked { get; set; }
+    public DateTime? LastUsedAt { get; set; }
+    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+}
+
+public class Webhook : ITenantOwned
+{
+    public long Id { get; set; }
+    public long TenantId { get; set; }
+    [MaxLength(400)] public string Url { get; set; } = "";
+    public string Events { get; set; } = "*";                       // "*" or comma separated
+    [MaxLength(120)] public string Secret { get; set; } = "";
+    public bool Enabled { get; set; } = true;
+    public int? LastStatus { get; set; }
+    public string? LastError { get; set; }
+    public DateTime? LastAt { get; set; }
+}
+
+public class Activity : ITenantOwned
+{
+    public long Id { get; set; }
+    public long TenantId { get; set; }
+    public long ContactId { get; set; }
+    [MaxLength(40)] public string Kind { get; set; } = "";
+    public string Text { get; set; } = "";
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 }

@@ -77,3 +77,58 @@ public record WaMedia
 
 /// <summary>Evento positional de uma conta.</summary>
 public record WaEvent(long AccountId, string Type, string Json);
+
+/// <summary>Where a number is in its life: launch, linking, sync, ready.</summary>
+public enum WaStatus { Stopped, Starting, WaitingForQr, WaitingForPairCode, Syncing, Ready, Failed, LoggedOut }
+
+/// <summary>Uma mensagem, recebida ou enviada.</summary>
+public record WaMessage
+{
+    [JsonPropertyName("id")] public string? Id { get; init; }
+    [JsonPropertyName("chatId")] public string? ChatId { get; init; }
+    /// <summary>Digits of the chat's phone when WhatsApp knows it (an @lid chat has no phone in its id).</summary>
+    [JsonPropertyName("chatPhone")] public string? ChatPhone { get; init; }
+    [JsonPropertyName("isGroup")] public bool IsGroup { get; init; }
+    [JsonPropertyName("fromMe")] public bool FromMe { get; init; }
+    [JsonPropertyName("author")] public string? Author { get; init; }
+    [JsonPropertyName("authorPhone")] public string? AuthorPhone { get; init; }
+    [JsonPropertyName("notifyName")] public string? NotifyName { get; init; }
+    [JsonPropertyName("body")] public string? Body { get; init; }
+    [JsonPropertyName("type")] public string Type { get; init; } = "chat";
+    [JsonPropertyName("hasMedia")] public bool HasMedia { get; init; }
+    [JsonPropertyName("mimetype")] public string? MimeType { get; init; }
+    [JsonPropertyName("filename")] public string? FileName { get; init; }
+    [JsonPropertyName("quotedId")] public string? QuotedId { get; init; }
+    [JsonPropertyName("lat")] public double? Lat { get; init; }
+    [JsonPropertyName("lng")] public double? Lng { get; init; }
+    [JsonPropertyName("ack")] public int Ack { get; init; }
+    /// <summary>Unix seconds.</summary>
+    [JsonPropertyName("t")] public long T { get; init; }
+}
+
+/// <summary>Uma conversa da lista de chats.</summary>
+public record WaChat
+{
+    [JsonPropertyName("id")] public string Id { get; init; } = "";
+    [JsonPropertyName("phone")] public string? Phone { get; init; }
+    [JsonPropertyName("name")] public string? Name { get; init; }
+    [JsonPropertyName("isGroup")] public bool IsGroup { get; init; }
+    [JsonPropertyName("unread")] public int Unread { get; init; }
+    [JsonPropertyName("archived")] public bool Archived { get; init; }
+    /// <summary>Unix seconds of the last message, of the last inbound and of the last own one; 0 = unknown.</summary>
+    [JsonPropertyName("t")] public long T { get; init; }
+    [JsonPropertyName("lastIn")] public long LastIn { get; init; }
+    [JsonPropertyName("lastOut")] public long LastOut { get; init; }
+}
+
+/// <summary>Um contato da agenda do WhatsApp.</summary>
+public record WaContact
+{
+    [JsonPropertyName("id")] public string Id { get; init; } = "";
+    [JsonPropertyName("phone")] public string? Phone { get; init; }
+    [JsonPropertyName("name")] public string? Name { get; init; }
+    [JsonPropertyName("pushname")] public string? PushName { get; init; }
+    [JsonPropertyName("verifiedName")] public string? VerifiedName { get; init; }
+    [JsonPropertyName("isMyContact")] public bool IsMyContact { get; init; }
+    [JsonPropertyName("isBusiness")] public bool IsBusiness { get; init; }
+}

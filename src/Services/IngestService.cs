@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using WaCrm.Api.Data;
 using WaCrm.Api.Engine;
-using WaCrm.Api.Integration;
 
 namespace WaCrm.Api.Services;
 
@@ -143,6 +142,7 @@ public class IngestService(EngineManager wa, IServiceScopeFactory scopes,
                 var (c, isNew) = await UpsertContactAsync(db, wc.Id, wc.Phone, wc.PushName, s.DefaultCountryCode, ct);
                 if (isNew) created++;
                 if (!string.IsNullOrWhiteSpace(wc.Name)) c.Name ??= wc.Name;
+                c.IsBusiness = wc.IsBusiness;
                 await db.SaveChangesAsync(ct);
             }
             log.LogInformation("Synced {Chats} chats, {Contacts} contacts, {New} new",
@@ -257,7 +257,7 @@ public class IngestService(EngineManager wa, IServiceScopeFactory scopes,
             // extension from the mime type is used, for example "abc_XYZ" with "image/png" gives
             // "XYZ.png".
             var name = media.FileName ?? (waId.Split('_').Last() + Ext(media.MimeType));
-            var path = await storage.SaveAsync(bytes, name);
+            var path = await storage.SaveAsync(bytes, name, "media");
             using var scope = scopes.CreateScope();
             var db = scope.ServiceProvider.GetRequiredService<CrmDb>();
             await db.Messages.Where(x => x.Id == messageId)
