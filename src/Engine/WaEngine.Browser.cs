@@ -111,7 +111,7 @@ public sealed partial class WaEngine
 
             SetStatus(WaStatus.Starting, "Opening WhatsApp Web");
             // Timeout 0 waits indefinitely, since the first load of WhatsApp Web can be slow.
-            await _page.GoToAsync(WhatsAppUrl, new NavigationOptions
+            await _page.GoToAsync(opt.WebUrl, new NavigationOptions
             {
                 Timeout = 0,
                 WaitUntil = [WaitUntilNavigation.Load],

@@ -18,8 +18,6 @@ public sealed partial class WaEngine(
     string bridgeJs,
     ILogger log) : IAsyncDisposable
 {
-    private const string WhatsAppUrl = "https://web.whatsapp.com/";
-
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public long AccountId { get; } = accountId;

@@ -17,6 +17,9 @@ public class WaEngineOptions
     /// <summary>Session name; the first seeded number uses it as its session key.</summary>
     public string SessionName { get; set; } = "default";
 
+    /// <summary>The WhatsApp Web page the browser opens.</summary>
+    public string WebUrl { get; set; } = "https://web.whatsapp.com/";
+
     /// <summary>Start the browser when the server starts.</summary>
     public bool AutoStart { get; set; } = true;
 }

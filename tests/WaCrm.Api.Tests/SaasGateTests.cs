@@ -10,7 +10,7 @@ public class SaasFixture() : CrmFactory("Saas", ("App:SetupToken", "let-me-in"))
     public async Task InitializeAsync() =>
         await Client().Post("/api/auth/setup", new { setupToken = "let-me-in", workspace = "Platform", name = "Root", email = "root@platform.test", password = "root-pass-1" }).Ok();
 
-    public Task DisposeAsync() => Task.CompletedTask;
+    Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
 }
 
 public class SaasGateTests(SaasFixture app) : IClassFixture<SaasFixture>
@@ -79,5 +79,22 @@ public class SaasGateTests(SaasFixture app) : IClassFixture<SaasFixture>
         // Deactivated: the live cookie stops working and signing in again is refused.
         await agent.GetAsync("/api/contacts").Ok(401);
         await app.Client().Post("/api/auth/login", new { email = "ed@bakery.test", password = "ed-pass-12" }).Ok(401);
+    }
+
+    [Fact]
+    public async Task A_number_of_another_workspace_is_not_found()
+    {
+        var root = await SignIn(app.Client(), "root@platform.test", "root-pass-1");
+        foreach (var name in new[] { "north", "south" })
+            await root.Post("/api/admin/tenants", new { name, maxNumbers = 2, ownerEmail = $"{name}@ws.test", ownerName = name, ownerPassword = "owner-pass-1" }).Ok();
+        var north = await SignIn(app.Client(), "north@ws.test", "owner-pass-1");
+        var south = await SignIn(app.Client(), "south@ws.test", "owner-pass-1");
+
+        var id = (await north.Post("/api/wa/accounts", new { name = "North line" }).Ok()).GetProperty("id").GetInt64();
+        Assert.Empty((await south.GetAsync("/api/wa/accounts").Ok()).EnumerateArray());
+        await south.PutAsJsonAsync($"/api/wa/accounts/{id}", new { name = "Mine now" }).Ok(404);
+        await south.Post($"/api/wa/accounts/{id}/start", new { }).Ok(404);
+        await south.DeleteAsync($"/api/wa/accounts/{id}").Ok(404);
+        Assert.Equal("North line", (await north.GetAsync("/api/wa/accounts").Ok())[0].GetProperty("name").GetString());
     }
 }

@@ -1,0 +1,106 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Xunit;
+
+namespace WaCrm.Api.Tests;
+
+/// <summary>A node stand-in from stubs/, on a free loopback port, stopped by its process id.</summary>
+public sealed class StandIn : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    private readonly Process _process;
+    public int Port { get; }
+    public string Url => $"http://127.0.0.1:{Port}/";
+    public HttpClient Http { get; }
+
+    public StandIn(string script, params (string Key, string Value)[] env)
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        Port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var psi = new ProcessStartInfo("node", [Path.Combine(Root, "stubs", script), Port.ToString()]) { RedirectStandardOutput = true };
+        foreach (var (k, v) in env) psi.Environment[k] = v;
+        _process = Process.Start(psi)!;
+        Http = new HttpClient { BaseAddress = new Uri(Url) };
+        for (var i = 0; ; i++)
+        {
+            try { using var c = new TcpClient("127.0.0.1", Port); break; }
+            catch (SocketException) when (i < 100) { Thread.Sleep(100); }
+        }
+    }
+
+    public async Task<JsonElement> Post(string path, object body) => await Http.PostAsJsonAsync(path, body).Ok();
+    public async Task<JsonElement> Get(string path) => await Http.GetAsync(path).Ok();
+
+    public void Dispose()
+    {
+        try { _process.Kill(true); _process.WaitForExit(5000); } catch { }
+        Http.Dispose();
+    }
+
+    private static string FindRoot()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent!;
+        return d.FullName;
+    }
+}
+
+/// <summary>Desktop edition whose engine drives Chromium against the WhatsApp Web stand-in, with a
+/// signed-in owner.</summary>
+public class WaFixture : CrmFactory, IAsyncLifetime
+{
+    public StandIn WhatsApp { get; }
+    public HttpClient Api { get; private set; } = null!;
+
+    public WaFixture() : this(new StandIn("whatsapp-web/server.js")) { }
+
+    private WaFixture(StandIn wa) : base("Desktop",
+        ("WhatsApp:WebUrl", wa.Url),
+        ("WhatsApp:BrowserPath", Path.Combine(StandIn.Root, "stubs", "whatsapp-web", "chromium.sh"))) => WhatsApp = wa;
+
+    public async Task InitializeAsync()
+    {
+        Api = Client();
+        await Api.Post("/api/auth/setup", new { setupToken = "", workspace = "Shop", name = "Owner", email = "owner@shop.test", password = "owner-pass" }).Ok();
+    }
+
+    Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        WhatsApp.Dispose();
+    }
+
+    /// <summary>Waits until the condition holds, re-reading it every 250 ms.</summary>
+    public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done, int seconds = 60)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            var v = await read();
+            if (done(v)) return v;
+            if (DateTime.UtcNow > end) throw new TimeoutException("Still not there: " + v);
+            await Task.Delay(250);
+        }
+    }
+
+    /// <summary>Starts a number (the default one when id is null) and links it by scanning its QR
+    /// code with the stand-in phone; answers the Ready status.</summary>
+    public async Task<JsonElement> LinkByQr(long? id, string phone, string pushname)
+    {
+        var prefix = id is null ? "/api/wa" : $"/api/wa/accounts/{id}";
+        await Api.Post(prefix + "/start", new { }).Ok();
+        var waiting = await Until(() => Status(id), s => s.GetProperty("status").GetString() == "WaitingForQr" && s.GetProperty("qrCode").ValueKind == JsonValueKind.String);
+        await WhatsApp.Post("control/link", new { qr = waiting.GetProperty("qrCode").GetString(), phone, pushname });
+        return await Until(() => Status(id), s => s.GetProperty("status").GetString() == "Ready");
+    }
+
+    public async Task<JsonElement> Status(long? id) => id is null
+        ? await Api.GetAsync("/api/wa/status").Ok()
+        : (await Api.GetAsync("/api/wa/accounts").Ok()).EnumerateArray().First(a => a.GetProperty("id").GetInt64() == id).GetProperty("status");
+}
