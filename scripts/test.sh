@@ -14,5 +14,6 @@ chmod 755 "$PG_TMP"
 trap 'pg_stop; rm -rf "$PG_TMP"' EXIT
 pg_start "$PG_TMP/data"
 
+unset ANTHROPIC_API_KEY  # the tests never reach the real Claude
 export WACRM_TEST_PG="Host=127.0.0.1;Port=$PG_PORT;Username=postgres"
 dotnet test tests/WaCrm.Api.Tests "$@"

@@ -17,24 +17,13 @@ public static partial class CrmApi
     {
         var api = app.MapGroup("/api");
         NumbersApi.Map(api);
+        api.MapCrm();
+        api.MapGet("/dashboard", GetDashboard).RequireAuthorization();
 
         /* ===================== CONTACTS ===================== */
         app.MapGet("/api/contacts", async ([AsParameters] ContactQuery q, CrmDb db) =>
         {
-            IQueryable<Contact> x = db.Contacts;
-            if (!string.IsNullOrWhiteSpace(q.Search))
-            {
-                // Search is case-insensitive on name, push name and email by lowering both sides;
-                // phone is matched as typed.
-                var s = q.Search.ToLower();
-                x = x.Where(c =>
-                    (c.Name != null && c.Name.ToLower().Contains(s)) ||
-                    (c.PushName != null && c.PushName.ToLower().Contains(s)) ||
-                    c.Phone.Contains(s) ||
-                    (c.Email != null && c.Email.ToLower().Contains(s)));
-            }
-            if (!string.IsNullOrWhiteSpace(q.Stage)) x = x.Where(c => c.Stage == q.Stage);
-            if (!string.IsNullOrWhiteSpace(q.Tag)) x = x.Where(c => c.Tags.Contains(q.Tag));
+            var x = Query(db, q.Search, q.Stage, q.Tag, q.Filter);
             if (q.Type == "contact") x = x.Where(c => !c.IsGroup);
             else if (q.Type == "group") x = x.Where(c => c.IsGroup);
             else if (q.Type == "business") x = x.Where(c => c.IsBusiness);
@@ -44,6 +33,54 @@ public static partial class CrmApi
                 .OrderByDescending(c => c.LastMessageAt ?? c.CreatedAt)
                 .Take(q.Limit ?? 200)
                 .ToListAsync());
+        }).RequireAuthorization();
+
+        app.MapGet("/api/contacts/{id:long}", Handlers.Instance.GetContact).RequireAuthorization();
+        app.MapPut("/api/contacts/{id:long}", Handlers.Instance.UpdateContact).RequireAuthorization();
+        app.MapDelete("/api/contacts/{id:long}", Handlers.Instance.DeleteContact).RequireAuthorization();
+        app.MapPost("/api/contacts/{id:long}/bot", Handlers.Instance.SetBotPaused).RequireAuthorization();
+        app.MapPost("/api/contacts/{id:long}/analyze", Handlers.Instance.Analyze).RequireAuthorization();
+
+        app.MapPost("/api/contacts", async (ContactInput r, CrmDb db, SettingsService ss, WebhookService hooks, Notifier notify) =>
+        {
+            var c = new Contact { Source = string.IsNullOrWhiteSpace(r.Source) ? "manual" : r.Source.Trim() };
+            Apply(c, r, await ss.GetAsync());
+            db.Contacts.Add(c);
+            await db.SaveChangesAsync();
+            hooks.Publish("contact.created", Dto.Contact(c));
+            await notify.ContactChanged(c);
+            return Dto.Contact(c);
+        }).RequireAuthorization();
+
+        // Reads the columns /api/contacts/export writes, found by the header row.
+        app.MapPost("/api/contacts/import", async (ImportInput r, CrmDb db, SettingsService ss) =>
+        {
+            var s = await ss.GetAsync();
+            var lines = (r.Csv ?? "").TrimStart('\uFEFF').Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Trim().Length > 0).ToList();
+            var scope = new jo { head = lines.Count == 0 ? [] : Csv(lines[0]).Select(h => h.Trim().ToLowerInvariant()).ToList() };
+            int Col(string name) => ColumnIndex([name], ref scope);
+            int name = Col("name"), phone = Col("phone"), email = Col("email"), company = Col("company"), stage = Col("stage"),
+                tags = Col("tags"), deal = Col("deal_value"), externalRef = Col("external_ref"), optOut = Col("opt_out");
+            if (phone < 0) return Results.BadRequest(new { error = "The CSV needs a header row with a phone column" });
+            int created = 0, updated = 0, skipped = 0;
+            foreach (var line in lines.Skip(1))
+            {
+                var f = Csv(line);
+                string? Cell(int i) => i >= 0 && i < f.Count && !string.IsNullOrWhiteSpace(f[i]) ? f[i].Trim() : null;
+                var p = Phone.Normalize(Cell(phone), s.DefaultCountryCode);
+                if (p == null) { skipped++; continue; }
+                var c = db.Contacts.Local.FirstOrDefault(x => x.Phone == p) ?? await db.Contacts.FirstOrDefaultAsync(x => x.Phone == p);
+                if (c == null) { c = new Contact { Source = "import" }; db.Contacts.Add(c); created++; }
+                else updated++;
+                // Empty cells leave the contact's value as it is; the import's tag is added to the rest.
+                var tagList = Cell(tags)?.Split(';').ToList() ?? (string.IsNullOrWhiteSpace(r.Tag) ? null : [.. c.Tags]);
+                if (!string.IsNullOrWhiteSpace(r.Tag)) tagList!.Add(r.Tag.Trim());
+                Apply(c, new ContactInput(Cell(name)!, p, Cell(email), Cell(company), Cell(stage), tagList,
+                    decimal.TryParse(Cell(deal), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null,
+                    null, null, Cell(externalRef), Cell(optOut) is { } o ? o is "yes" or "true" or "1" : null, null), s);
+            }
+            await db.SaveChangesAsync();
+            return Results.Ok(new { created, updated, skipped });
         }).RequireAuthorization();
 
         app.MapGet("/api/contacts/{id:long}/timeline", async (long id, CrmDb db) =>
@@ -150,6 +187,22 @@ public static partial class CrmApi
             return Results.Ok();
         }).RequireAuthorization();
 
+        // Older messages of the chat, from the phone: those not stored yet are added.
+        app.MapPost("/api/contacts/{id:long}/history", async (long id, int? take, CrmDb db, EngineManager engines) =>
+        {
+            var c = await db.Contacts.FindAsync(id);
+            if (c?.WaId == null) return Results.NotFound();
+            var eng = engines.ForContact(c.AccountId) ?? throw new WaNotReadyException(WaStatus.Stopped);
+            var (lastAt, preview) = (c.LastMessageAt, c.LastMessagePreview);
+            var added = 0;
+            foreach (var m in await eng.GetHistoryAsync(c.WaId, Math.Clamp(take ?? 50, 1, 500)))
+                if (m.Id != null && await IngestService.StoreAsync(db, eng.AccountId, c, m, m.FromMe ? "phone" : "contact", default) != null) added++;
+            // Older messages must not move the conversation's last message back.
+            if (lastAt > c.LastMessageAt) (c.LastMessageAt, c.LastMessagePreview) = (lastAt, preview);
+            await db.SaveChangesAsync();
+            return Results.Ok(new { added });
+        }).RequireAuthorization();
+
         /* ---------------- AI ---------------- */
 
         app.MapPost("/api/contacts/{id:long}/ai/draft", async (long id, DraftInput r, CrmDb db, AiService ai) =>
@@ -232,7 +285,7 @@ public static partial class CrmApi
             if (e == null) return Results.NotFound();
             // Counters and creation time are copied from the stored row before SetValues, so a
             // client payload cannot reset Hits, LastHitAt or CreatedAt.
-            r.Id = id; r.Hits = e.Hits; r.LastHitAt = e.LastHitAt; r.CreatedAt = e.CreatedAt;
+            r.Id = id; r.TenantId = e.TenantId; r.Hits = e.Hits; r.LastHitAt = e.LastHitAt; r.CreatedAt = e.CreatedAt;
             // SetValues copies the incoming values onto the tracked entity, so only changed
             // columns are written and the returned entity reflects the update.
             db.Entry(e).CurrentValues.SetValues(r);
@@ -308,8 +361,93 @@ public static partial class CrmApi
             await db.SaveChangesAsync();
             return Results.Ok(d);
         }).RequireAuthorization();
+
+        /* ---------------- SETTINGS ---------------- */
+        app.MapPut("/api/settings", async (AppSettings r, SettingsService ss) => await ss.SaveAsync(r)).RequireAuthorization();
+
+        app.MapPut("/api/settings/ai-key", async (AiKeyInput r, SettingsService ss) =>
+        {
+            // A blank key clears the stored one.
+            await ss.SetAiKeyAsync(r.Key);
+            return Results.Ok(new { hasAiKey = !string.IsNullOrWhiteSpace(await ss.GetAiKeyAsync()) });
+        }).RequireAuthorization();
+
+        app.MapPost("/api/settings/ai-test", async (AiService ai) => new { reply = await ai.PingAsync() }).RequireAuthorization();
+
+        /* ---------------- API KEYS (for /ext/v1) ---------------- */
+        app.MapGet("/api/api-keys", async (CrmDb db) =>
+            (await db.ApiKeys.OrderByDescending(k => k.CreatedAt).ToListAsync())
+                .Select(k => new { k.Id, k.Name, k.CreatedAt, k.LastUsedAt, k.Revoked })).RequireAuthorization();
+
+        app.MapPost("/api/api-keys", async (ApiKeyInput r, CrmDb db) =>
+        {
+            // Only the hash is stored, so the key is shown this once.
+            var raw = "wcrm_" + Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+            var k = new ApiKey { Name = string.IsNullOrWhiteSpace(r.Name) ? "API key" : r.Name.Trim(), KeyHash = ExternalApi.Hash(raw) };
+            db.ApiKeys.Add(k);
+            await db.SaveChangesAsync();
+            return new { k.Id, k.Name, k.CreatedAt, key = raw };
+        }).RequireAuthorization();
+
+        app.MapDelete("/api/api-keys/{id:long}", async (long id, CrmDb db) =>
+        {
+            await db.ApiKeys.Where(k => k.Id == id).ExecuteUpdateAsync(u => u.SetProperty(k => k.Revoked, true));
+            return Results.NoContent();
+        }).RequireAuthorization();
+
+        /* ---------------- WEBHOOKS ---------------- */
+        app.MapGet("/api/webhooks", async (CrmDb db) => await db.Webhooks.OrderBy(w => w.Id).ToListAsync()).RequireAuthorization();
+
+        app.MapPost("/api/webhooks", async (Webhook w, CrmDb db) =>
+        {
+            w.Id = 0; w.LastStatus = null; w.LastError = null; w.LastAt = null;
+            Check(w);
+            db.Webhooks.Add(w);
+            await db.SaveChangesAsync();
+            return w;
+        }).RequireAuthorization();
+
+        app.MapPut("/api/webhooks/{id:long}", async (long id, Webhook w, CrmDb db) =>
+        {
+            var e = await db.Webhooks.FindAsync(id);
+            if (e == null) return Results.NotFound();
+            // Delivery results stay as the last delivery left them.
+            w.Id = id; w.TenantId = e.TenantId; w.LastStatus = e.LastStatus; w.LastError = e.LastError; w.LastAt = e.LastAt;
+            Check(w);
+            db.Entry(e).CurrentValues.SetValues(w);
+            await db.SaveChangesAsync();
+            return Results.Ok(e);
+        }).RequireAuthorization();
+
+        app.MapDelete("/api/webhooks/{id:long}", async (long id, CrmDb db) =>
+        {
+            await db.Webhooks.Where(w => w.Id == id).ExecuteDeleteAsync();
+            return Results.NoContent();
+        }).RequireAuthorization();
+
+        app.MapPost("/api/webhooks/{id:long}/test", async (long id, CrmDb db, WebhookService hooks, CancellationToken ct) =>
+        {
+            if (!await db.Webhooks.AnyAsync(w => w.Id == id)) return Results.NotFound();
+            var status = await hooks.DeliverAsync("test", new { text = "Test delivery from the CRM" }, ct, onlyWebhookId: id);
+            return Results.Ok(new { status });
+        }).RequireAuthorization();
+    }
+}
+
+public static partial class CrmApi
+{
+    /// <summary>A webhook's URL must be http(s); Events is "*" or a comma list of known events; an
+    /// empty secret gets a random one.</summary>
+    private static void Check(Webhook w)
+    {
+        if (!Uri.TryCreate(w.Url, UriKind.Absolute, out var u) || u.Scheme is not ("http" or "https"))
+            throw new ArgumentException("The webhook URL must be an http(s) address");
+        w.Events = string.IsNullOrWhiteSpace(w.Events) ? "*" : w.Events.Trim();
+        var unknown = w.Events == "*" ? [] : w.Events.Split(',').Select(e => e.Trim()).Where(e => !WebhookService.EventNames.Contains(e)).ToArray();
+        if (unknown.Length > 0) throw new ArgumentException("Unknown webhook event: " + string.Join(", ", unknown));
+        if (string.IsNullOrWhiteSpace(w.Secret)) w.Secret = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
     }
 }
 
 /// <summary>Query string of GET /api/contacts.</summary>
-public record ContactQuery(string? Search, string? Stage, string? Tag, string? Type, bool? UnreadOnly, int? Limit);
+public record ContactQuery(string? Search, string? Stage, string? Tag, string? Filter, string? Type, bool? UnreadOnly, int? Limit);

@@ -9,7 +9,7 @@ namespace WaCrm.Api.Api;
 
 public static partial class CrmApi
 {
-    public static void MapCrm(this WebApplication app)
+    public static void MapCrm(this IEndpointRouteBuilder app)
     {
         var files = app.MapGroup("/files");
 

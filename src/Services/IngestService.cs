@@ -159,7 +159,8 @@ public class IngestService(EngineManager wa, IServiceScopeFactory scopes,
         }
     }
 
-    async Task<Message?> StoreAsync(CrmDb db, long accountId, Contact c, WaMessage m, string origin, CancellationToken ct)
+    /// Also stores the older messages a contact's history brings in (POST /api/contacts/{id}/history).
+    public static async Task<Message?> StoreAsync(CrmDb db, long accountId, Contact c, WaMessage m, string origin, CancellationToken ct)
     {
         // Returns null when this message id is already stored, so replays and the phone echo of a
         // CRM send are not stored twice.

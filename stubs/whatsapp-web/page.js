@@ -72,8 +72,8 @@
   on('linked', () => location.reload());
   on('unlink', () => { Socket.hasSynced = false; setState('UNPAIRED'); });
   on('refresh', async () => load(await api('/device/state?device=' + encodeURIComponent(deviceId))));
-  on('message', d => { upsertChat(d.chat); addMsg(d.msg, true); });
-  on('ack', d => { const m = Msg.get(d.id); if (m && d.ack > (m.ack || 0)) { m.ack = d.ack; Msg.trigger('change:ack', m, d.ack); } });
+  on('message', d => { upsertChat(d.chat); const m = addMsg(d.msg, true); if (d.again) Msg.trigger('add', m); });
+  on('ack', d => { const m = Msg.get(d.id); if (m && d.ack !== m.ack) { m.ack = d.ack; Msg.trigger('change:ack', m, d.ack); } });
   on('revoked', d => { const m = Msg.get(d.id); if (m) { m.type = 'revoked'; m.body = ''; Msg.trigger('change:type', m, 'revoked'); } });
 
   const modules = {

@@ -138,8 +138,9 @@ function store(a, { chatId, fromMe, body, type, author, notifyName, media, quote
 
 const kind = mime => /^image\//.test(mime) ? 'image' : /^video\//.test(mime) ? 'video' : /^audio\//.test(mime) ? 'audio' : 'document';
 
-function setAck(a, m, ack) {
-  if (ack <= m.ack) return;
+// Receipts from the network only go up; the control API may send any one (out of order too).
+function setAck(a, m, ack, any) {
+  if (any ? ack === m.ack : ack <= m.ack) return;
   m.ack = ack;
   toAccount(a, 'ack', { id: m.id._serialized, ack });
 }
@@ -251,7 +252,13 @@ const routes = {
   'GET /control/chats': q => accounts.has(digits(q.phone))
     ? [...accounts.get(digits(q.phone)).chats.values()].map(c => ({ id: c.id, name: c.name, unread: c.unread, typing: c.typing, isGroup: c.isGroup }))
     : [],
-  'POST /control/ack': (q, b) => { const a = account(b.phone); setAck(a, findMsg(a, b.id), Number(b.ack)); return {}; },
+  'POST /control/ack': (q, b) => { const a = account(b.phone); setAck(a, findMsg(a, b.id), Number(b.ack), true); return {}; },
+  // The same message delivered to the linked devices once more.
+  'POST /control/redeliver': (q, b) => {
+    const a = account(b.phone), m = findMsg(a, b.id);
+    toAccount(a, 'message', { msg: msgJson(m), chat: chatJson(a, chatOf(a, m.id.remote)), again: true });
+    return {};
+  },
   'POST /control/revoke': (q, b) => {
     const a = account(b.phone), m = findMsg(a, b.id);
     m.type = 'revoked'; m.body = ''; m.media = null;

@@ -49,18 +49,13 @@ public sealed class StandIn : IDisposable
     }
 }
 
-/// <summary>Desktop edition whose engine drives Chromium against the WhatsApp Web stand-in, with a
-/// signed-in owner.</summary>
-public class WaFixture : CrmFactory, IAsyncLifetime
+/// <summary>Desktop edition with a signed-in owner.</summary>
+public class OwnerFixture : CrmFactory, IAsyncLifetime
 {
-    public StandIn WhatsApp { get; }
     public HttpClient Api { get; private set; } = null!;
 
-    public WaFixture() : this(new StandIn("whatsapp-web/server.js")) { }
-
-    private WaFixture(StandIn wa) : base("Desktop",
-        ("WhatsApp:WebUrl", wa.Url),
-        ("WhatsApp:BrowserPath", Path.Combine(StandIn.Root, "stubs", "whatsapp-web", "chromium.sh"))) => WhatsApp = wa;
+    public OwnerFixture() : base("Desktop") { }
+    protected OwnerFixture(params (string, string?)[] settings) : base("Desktop", settings) { }
 
     public async Task InitializeAsync()
     {
@@ -70,10 +65,46 @@ public class WaFixture : CrmFactory, IAsyncLifetime
 
     Task IAsyncLifetime.DisposeAsync() => Task.CompletedTask;
 
+    /// <summary>Reads or changes the database directly, inside the desktop workspace.</summary>
+    public async Task<T> Db<T>(Func<WaCrm.Api.Data.CrmDb, Task<T>> use)
+    {
+        using var scope = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.CreateScope(Services);
+        using var _ = WaCrm.Api.Data.TenantScope.Use(1);
+        return await use(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<WaCrm.Api.Data.CrmDb>(scope.ServiceProvider));
+    }
+}
+
+/// <summary>Desktop edition whose engine drives Chromium against the WhatsApp Web stand-in.</summary>
+public class WaFixture : OwnerFixture
+{
+    public const string Phone = "971500000001";
+    public StandIn WhatsApp { get; }
+
+    public WaFixture() : this(new StandIn("whatsapp-web/server.js")) { }
+
+    private WaFixture(StandIn wa) : base(
+        ("WhatsApp:WebUrl", wa.Url),
+        ("WhatsApp:BrowserPath", Path.Combine(StandIn.Root, "stubs", "whatsapp-web", "chromium.sh"))) => WhatsApp = wa;
+
     protected override void Dispose(bool disposing)
     {
         base.Dispose(disposing);
         WhatsApp.Dispose();
+    }
+
+    private readonly SemaphoreSlim _link = new(1, 1);
+
+    /// <summary>The default number linked to the stand-in phone (once), typing simulation off.</summary>
+    public async Task Linked()
+    {
+        await _link.WaitAsync();
+        try
+        {
+            if ((await Status(null)).GetProperty("status").GetString() == "Ready") return;
+            await Api.PutAsJsonAsync("/api/settings", new { simulateTyping = false }).Ok();
+            await LinkByQr(null, Phone, "Shop");
+        }
+        finally { _link.Release(); }
     }
 
     /// <summary>Waits until the condition holds, re-reading it every 250 ms.</summary>
