@@ -24,6 +24,8 @@ const hex = n => crypto.randomBytes(n).toString('hex').toUpperCase();
 const digits = s => String(s || '').replace(/\D/g, '');
 const cus = n => digits(n) + '@c.us';
 const wid = id => ({ _serialized: id, user: id.split('@')[0], server: id.split('@')[1] });
+// Someone on WhatsApp; fields left out keep what is known.
+const person = (n, fields) => people.set(digits(n), { ...(people.get(digits(n)) || {}), ...Object.fromEntries(Object.entries(fields).filter(([, v]) => v != null)) });
 
 function account(phone, pushname) {
   phone = digits(phone);
@@ -108,7 +110,7 @@ setInterval(() => { for (const d of devices.values()) if (!d.phone && d.streams.
 function link(d, phone, pushname) {
   const a = account(phone, pushname);
   d.phone = a.phone; d.qr = null; d.pair = null;
-  people.set(a.phone, { ...(people.get(a.phone) || {}), pushname: a.pushname });
+  person(a.phone, { pushname: a.pushname });
   send(d, 'linked', {});
 }
 
@@ -218,7 +220,7 @@ const routes = {
   'POST /control/unlink': (q, b) => { devicesOf(digits(b.phone)).forEach(unlink); return {}; },
   'POST /control/contacts': (q, b) => {
     const a = account(b.phone), n = digits(b.number);
-    people.set(n, { ...(people.get(n) || {}), pushname: b.pushname || null, business: !!b.business, verifiedName: b.verifiedName || null });
+    person(n, { pushname: b.pushname, business: b.business, verifiedName: b.verifiedName });
     if (b.saved !== false) a.saved.set(n, { name: b.name || null });
     if (b.chat) chatOf(a, cus(n));
     toAccount(a, 'refresh');
@@ -229,7 +231,7 @@ const routes = {
     const c = chatOf(a, b.id || `120363${digits(hex(6)).padEnd(12, '0').slice(0, 12)}@g.us`);
     c.name = b.name || null;
     const members = (b.members || []).map(m => {
-      if (!m.hidden) people.set(digits(m.number), { ...(people.get(digits(m.number)) || {}), pushname: m.pushname || null });
+      if (!m.hidden) person(m.number, { pushname: m.pushname });
       return { id: m.hidden ? hex(8).toLowerCase() + '@lid' : cus(m.number), isAdmin: !!(m.admin || m.superAdmin), isSuperAdmin: !!m.superAdmin };
     });
     if (b.member !== false) members.push({ id: cus(a.phone), isAdmin: false, isSuperAdmin: false });
@@ -241,7 +243,7 @@ const routes = {
   'POST /control/messages': (q, b) => {
     const a = account(b.phone);
     const chatId = b.group || (b.fromMe ? cus(b.to) : cus(b.from));
-    if (!b.fromMe && !b.group) people.set(digits(b.from), { ...(people.get(digits(b.from)) || {}), pushname: b.notifyName || (people.get(digits(b.from)) || {}).pushname || null });
+    if (!b.fromMe) person(b.from, { pushname: b.notifyName });
     const m = store(a, { chatId, fromMe: !!b.fromMe, body: b.text, type: b.type, author: b.group && !b.fromMe ? cus(b.from) : null,
       notifyName: b.fromMe ? null : b.notifyName, media: b.media, quotedMsgId: b.quotedId, lat: b.lat, lng: b.lng, t: b.t });
     return msgJson(m);
