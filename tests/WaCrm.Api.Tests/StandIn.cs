@@ -135,3 +135,26 @@ public class WaFixture : OwnerFixture
         ? await Api.GetAsync("/api/wa/status").Ok()
         : (await Api.GetAsync("/api/wa/accounts").Ok()).EnumerateArray().First(a => a.GetProperty("id").GetInt64() == id).GetProperty("status");
 }
+
+/// <summary>WhatsApp Web and Claude stand-ins, an AI key saved, short reply delays.</summary>
+public class AiFixture : WaFixture
+{
+    public StandIn Claude { get; } = new("anthropic/server.js");
+
+    public AiFixture() => Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", Claude.Url.TrimEnd('/'));
+
+    /// <summary>Saves these settings over the test defaults (no typing, 1 s reply delay, AI on).</summary>
+    public Task Settings(object? extra = null)
+    {
+        var s = new Dictionary<string, object?> { ["simulateTyping"] = false, ["replyDelayMinSeconds"] = 1, ["replyDelayMaxSeconds"] = 1, ["aiLeadScoring"] = false };
+        if (extra != null)
+            foreach (var p in extra.GetType().GetProperties()) s[p.Name] = p.GetValue(extra);
+        return Api.PutAsJsonAsync("/api/settings", s).Ok();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Claude.Dispose();
+    }
+}
