@@ -43,7 +43,7 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
     public async Task AI_routes_answer_through_Claude_and_refuse_without_a_key_or_when_off()
     {
         await app.Linked();
-        await app.Settings();
+        await app.SaveSettings();
         await Api.PutAsJsonAsync("/api/settings/ai-key", new { key = "" }).Ok();
         await Api.Post("/api/settings/ai-test", new { }).Ok(412);
         await Api.PutAsJsonAsync("/api/settings/ai-key", new { key = "sk-stand-in" }).Ok();
@@ -80,15 +80,15 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
         c = await Contact(id);
         Assert.Equal((insight.GetProperty("score").GetInt32(), insight.GetProperty("next_action").GetString()), (c.GetProperty("leadScore").GetInt32(), c.GetProperty("aiNextAction").GetString()));
 
-        await app.Settings(new { aiEnabled = false });
+        await app.SaveSettings(new { aiEnabled = false });
         await Api.Post($"/api/contacts/{id}/ai/draft", new { }).Ok(409);
-        await app.Settings();
+        await app.SaveSettings();
     }
 
     [Fact]
     public async Task Rule_tester_follows_each_match_type_and_priority()
     {
-        await app.Settings(new { hours = new { enabled = true, timeZone = "UTC", days = Array.Empty<int>() } });
+        await app.SaveSettings(new { hours = new { enabled = true, timeZone = "UTC", days = Array.Empty<int>() } });
         async Task<string?> Hit(string text, bool first = false) =>
             (await Api.Post("/api/rules/test", new { text, firstMessage = first }).Ok()).GetProperty("matched") is { ValueKind: JsonValueKind.Object } m ? m.GetProperty("name").GetString() : null;
         var ids = new List<long>();
@@ -113,7 +113,7 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
         finally
         {
             foreach (var id in ids) await Api.DeleteAsync($"/api/rules/{id}");
-            await app.Settings();
+            await app.SaveSettings();
         }
     }
 
@@ -121,7 +121,7 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
     public async Task Rules_fire_on_inbound_with_their_actions_cooldown_and_group_rule()
     {
         await app.Linked();
-        await app.Settings();
+        await app.SaveSettings();
         var doc = await Document("Menu", "menu");
         var seq = (await Api.Post("/api/sequences", new { name = "Nurture", enabled = true, stopOnReply = true, steps = new[] { new { delayHours = 24, message = "Day one" }, new { delayHours = 48, message = "Day three" } } }).Ok()).GetProperty("id").GetInt64();
         var rule = (await Api.Post("/api/rules", new
@@ -156,7 +156,7 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
     public async Task Opt_out_AI_auto_reply_hourly_cap_pause_and_lead_scoring()
     {
         await app.Linked();
-        await app.Settings(new { aiAutoReply = true, maxAutoRepliesPerHour = 1, aiLeadScoring = true });
+        await app.SaveSettings(new { aiAutoReply = true, maxAutoRepliesPerHour = 1, aiLeadScoring = true });
         await Api.PutAsJsonAsync("/api/settings/ai-key", new { key = "sk-stand-in" }).Ok();
         try
         {
@@ -172,7 +172,7 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
             // A paused bot stays quiet.
             var paused = await Inbound("971508880005", "hello?");
             await SentUntil("971508880005@c.us", 1);
-            await app.Settings(new { aiAutoReply = true, maxAutoRepliesPerHour = 10 });
+            await app.SaveSettings(new { aiAutoReply = true, maxAutoRepliesPerHour = 10 });
             await Api.Post($"/api/contacts/{paused}/bot", new { paused = true }).Ok();
             await Task.Delay(1100);
             await Inbound("971508880005", "anyone?");
@@ -193,6 +193,6 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
             await Inbound("971508880006", "Start");
             await WaFixture.Until(() => Contact(leaving), x => !x.GetProperty("optOut").GetBoolean());
         }
-        finally { await app.Settings(); }
+        finally { await app.SaveSettings(); }
     }
 }

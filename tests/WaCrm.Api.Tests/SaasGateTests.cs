@@ -97,4 +97,29 @@ public class SaasGateTests(SaasFixture app) : IClassFixture<SaasFixture>
         await south.DeleteAsync($"/api/wa/accounts/{id}").Ok(404);
         Assert.Equal("North line", (await north.GetAsync("/api/wa/accounts").Ok())[0].GetProperty("name").GetString());
     }
+
+    [Fact]
+    public async Task External_API_keys_stay_in_their_workspace_and_a_disabled_workspace_is_refused()
+    {
+        var root = await SignIn(app.Client(), "root@platform.test", "root-pass-1");
+        var ext = new Dictionary<string, HttpClient>();
+        long eastId = 0;
+        foreach (var name in new[] { "east", "west" })
+        {
+            var t = await root.Post("/api/admin/tenants", new { name, ownerEmail = $"{name}@ext.test", ownerName = name, ownerPassword = "owner-pass-1" }).Ok();
+            if (name == "east") eastId = t.GetProperty("tenant").GetProperty("id").GetInt64();
+            var owner = await SignIn(app.Client(), $"{name}@ext.test", "owner-pass-1");
+            ext[name] = app.CreateClient();
+            ext[name].DefaultRequestHeaders.Add("X-Api-Key", (await owner.Post("/api/api-keys", new { name = "site" }).Ok()).GetProperty("key").GetString());
+        }
+        await ext["east"].Post("/ext/v1/contacts", new { phone = "971501230001", name = "East only" }).Ok();
+        await ext["west"].GetAsync("/ext/v1/contacts/971501230001").Ok(404);
+        Assert.Equal("East only", (await ext["east"].GetAsync("/ext/v1/contacts/971501230001").Ok()).GetProperty("name").GetString());
+
+        await root.PutAsJsonAsync($"/api/admin/tenants/{eastId}", new { active = false }).Ok();
+        await ext["east"].GetAsync("/ext/v1/status").Ok(403);
+        await ext["west"].GetAsync("/ext/v1/status").Ok();
+        // SaaS has no licence to check.
+        Assert.Equal("saas", (await Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<WaCrm.Api.Services.LicenseService>(app.Services).StatusAsync()).State);
+    }
 }

@@ -144,7 +144,7 @@ public class AiFixture : WaFixture
     public AiFixture() => Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", Claude.Url.TrimEnd('/'));
 
     /// <summary>Saves these settings over the test defaults (no typing, 1 s reply delay, AI on).</summary>
-    public Task Settings(object? extra = null)
+    public Task SaveSettings(object? extra = null)
     {
         var s = new Dictionary<string, object?> { ["simulateTyping"] = false, ["replyDelayMinSeconds"] = 1, ["replyDelayMaxSeconds"] = 1, ["aiLeadScoring"] = false };
         if (extra != null)

@@ -47,4 +47,19 @@ public class StartAndSignInTests(DesktopFixture app) : IClassFixture<DesktopFixt
         await c.Post("/api/auth/login", new { email = "ann@acme.test", password = "first-pass" }).Ok(401);
         await c.Post("/api/auth/login", new { email = "ann@acme.test", password = "second-pass" }).Ok();
     }
+
+    [Fact]
+    public async Task A_fresh_install_is_on_trial_and_a_key_that_is_not_valid_is_refused_and_not_stored()
+    {
+        var c = app.Client();
+        var lic = await c.GetAsync("/api/license").Ok();
+        Assert.Equal(("trial", 14), (lic.GetProperty("state").GetString(), lic.GetProperty("daysLeft").GetInt32()));
+
+        Assert.Contains("not a Talroria WhatsApp CRM licence key", (await c.Post("/api/license", new { key = "hello" }).Ok(400)).GetProperty("error").GetString());
+        Assert.Equal("The licence key is not valid.", (await c.Post("/api/license", new { key = "WCRM1.eyJuYW1lIjoieCJ9.AAAA" }).Ok(400)).GetProperty("error").GetString());
+        using var scope = app.Services.CreateScope();
+        using var _ = TenantScope.Use(1);
+        Assert.False(await scope.ServiceProvider.GetRequiredService<CrmDb>().Settings.AnyAsync(s => s.Key == "license"));
+        Assert.Equal("trial", (await c.GetAsync("/api/license").Ok()).GetProperty("state").GetString());
+    }
 }
