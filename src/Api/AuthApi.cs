@@ -141,7 +141,7 @@ public static class AuthApi
             var users = await db.Users.IgnoreQueryFilters().ToListAsync();
             return tenants.Select(t => new
             {
-                t.Id, t.Name, t.Plan, t.Active, t.MaxNumbers, t.MaxDailyMessages, t.TrialEndsAt, t.Notes, t.CreatedAt,
+                t.Id, t.Name, t.Plan, t.Active, t.MaxNumbers, t.MaxDailyMessages, t.TrialEndsAt, t.Notes,
                 users = users.Count(u => u.TenantId == t.Id),
                 owner = users.Where(u => u.TenantId == t.Id && u.Role == "owner").Select(u => u.Email).FirstOrDefault(),
             });
@@ -232,7 +232,7 @@ public static class AuthApi
         return http.SignInAsync("Cookies", new ClaimsPrincipal(new ClaimsIdentity(claims, "Cookies")));
     }
 
-    private static object User(AppUser u) => new { u.Id, u.Email, u.Name, u.Role, u.Active, u.IsSuperAdmin, u.CreatedAt };
+    private static object User(AppUser u) => new { u.Id, u.Email, u.Name, u.Role, u.Active, u.IsSuperAdmin };
 
     private static object Me(AppUser u, Tenant t) => new
     {

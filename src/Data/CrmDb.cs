@@ -296,7 +296,6 @@ public class Tenant
     public int MaxDailyMessages { get; set; } = 1000;
     public DateTime? TrialEndsAt { get; set; }
     public string? Notes { get; set; }
-    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 }
 
 public class AppUser : ITenantOwned
@@ -309,7 +308,6 @@ public class AppUser : ITenantOwned
     public string PasswordHash { get; set; } = "";
     public bool IsSuperAdmin { get; set; }
     public bool Active { get; set; } = true;
-    public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 }
 
 public class FollowUp : ITenantOwned

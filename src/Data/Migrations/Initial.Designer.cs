@@ -13,7 +13,7 @@ using WaCrm.Api.Data;
 namespace WaCrm.Api.Data.Migrations
 {
     [DbContext(typeof(CrmDb))]
-    [Migration("20261213205952_Initial")]
+    [Migration("20261213212738_Initial")]
     partial class Initial
     {
         /// <inheritdoc />
@@ -109,9 +109,6 @@ namespace WaCrm.Api.Data.Migrations
 
                     b.Property<bool>("Active")
                         .HasColumnType("boolean");
-
-                    b.Property<DateTime>("CreatedAt")
-                        .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("Email")
                         .IsRequired()
@@ -820,9 +817,6 @@ namespace WaCrm.Api.Data.Migrations
 
                     b.Property<bool>("Active")
                         .HasColumnType("boolean");
-
-                    b.Property<DateTime>("CreatedAt")
-                        .HasColumnType("timestamp with time zone");
 
                     b.Property<int>("MaxDailyMessages")
                         .HasColumnType("integer");

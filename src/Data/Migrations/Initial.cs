@@ -259,8 +259,7 @@ public partial class Initial : Migration
                 MaxNumbers = table.Column<int>(type: "integer", nullable: false),
                 MaxDailyMessages = table.Column<int>(type: "integer", nullable: false),
                 TrialEndsAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
-                Notes = table.Column<string>(type: "text", nullable: true),
-                CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false)
+                Notes = table.Column<string>(type: "text", nullable: true)
             },
             constraints: table =>
             {
@@ -279,8 +278,7 @@ public partial class Initial : Migration
                 Role = table.Column<string>(type: "character varying(20)", maxLength: 20, nullable: false),
                 PasswordHash = table.Column<string>(type: "text", nullable: false),
                 IsSuperAdmin = table.Column<bool>(type: "boolean", nullable: false),
-                Active = table.Column<bool>(type: "boolean", nullable: false),
-                CreatedAt = table.Column<DateTime>(type: "timestamp with time zone", nullable: false)
+                Active = table.Column<bool>(type: "boolean", nullable: false)
             },
             constraints: table =>
             {
