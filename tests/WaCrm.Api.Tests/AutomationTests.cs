@@ -11,9 +11,9 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
     private StandIn Wa => app.WhatsApp;
 
     /// <summary>A message from someone to the stand-in phone; answers the CRM contact once it is stored.</summary>
-    private async Task<long> Inbound(string from, string text, string? group = null)
+    private async Task<long> Inbound(string from, string text, string? group = null, string? notifyName = null)
     {
-        await Wa.Post("control/messages", new { phone = Me, from, text, group });
+        await Wa.Post("control/messages", new { phone = Me, from, text, group, notifyName });
         var chat = group ?? from + "@c.us";
         var contact = await WaFixture.Until(async () => await Api.GetAsync("/api/contacts?limit=1000").Ok(),
             a => a.EnumerateArray().Any(c => c.GetProperty("waId").GetString() == chat));
@@ -131,8 +131,7 @@ public class AutomationTests(AiFixture app) : IClassFixture<AiFixture>
         }).Ok()).GetProperty("id").GetInt64();
         try
         {
-            var id = await Inbound("971508880002", "Can I see the menu?");
-            await Api.PutAsJsonAsync($"/api/contacts/{id}", new { name = "Omar Said" }).Ok();
+            var id = await Inbound("971508880002", "Can I see the menu?", notifyName: "Omar Said");
             var sent = await SentUntil("971508880002@c.us", 2);
             Assert.Equal(["Here is our menu, Omar", "[file] Menu.pdf"], sent);
             var c = await WaFixture.Until(() => Contact(id), x => x.GetProperty("stage").GetString() == "Interested");
