@@ -432,10 +432,7 @@ public static partial class CrmApi
             return Results.Ok(new { status });
         }).RequireAuthorization();
     }
-}
 
-public static partial class CrmApi
-{
     /// <summary>A webhook's URL must be http(s); Events is "*" or a comma list of known events; an
     /// empty secret gets a random one.</summary>
     private static void Check(Webhook w)
