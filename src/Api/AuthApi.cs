@@ -27,6 +27,8 @@ public static class AuthApi
             if (await db.Users.IgnoreQueryFilters().AnyAsync())
                 return Results.Json(new { error = "Setup is already done. Sign in instead." }, statusCode: 409);
 
+            // The user is checked before the workspace is stored, so a refused setup stores nothing.
+            var user = NewUser(0, r.Email, r.Name, "owner", r.Password);
             Tenant tenant;
             if (appOpt.IsSaas)
             {
@@ -39,7 +41,7 @@ public static class AuthApi
                 tenant = await db.Tenants.FirstAsync(t => t.Id == 1);
                 if (!string.IsNullOrWhiteSpace(r.Workspace)) tenant.Name = r.Workspace.Trim();
             }
-            var user = NewUser(tenant.Id, r.Email, r.Name, "owner", r.Password);
+            user.TenantId = tenant.Id;
             user.IsSuperAdmin = appOpt.IsSaas;
             db.Users.Add(user);
             await db.SaveChangesAsync();
@@ -51,6 +53,7 @@ public static class AuthApi
         {
             if (!appOpt.IsSaas || !appOpt.AllowSignup) throw new UnauthorizedAccessException("Sign-up is closed");
             await EnsureFreeEmailAsync(db, r.Email);
+            var user = NewUser(0, r.Email, r.Name, "owner", r.Password);
             var tenant = new Tenant
             {
                 Name = Required(r.Workspace, "Workspace"), Plan = "trial",
@@ -58,7 +61,7 @@ public static class AuthApi
             };
             db.Tenants.Add(tenant);
             await db.SaveChangesAsync();
-            var user = NewUser(tenant.Id, r.Email, r.Name, "owner", r.Password);
+            user.TenantId = tenant.Id;
             db.Users.Add(user);
             await db.SaveChangesAsync();
             await SignInAsync(http, user);
@@ -150,11 +153,12 @@ public static class AuthApi
         admin.MapPost("/", async (TenantInput r, CrmDb db) =>
         {
             await EnsureFreeEmailAsync(db, r.OwnerEmail);
+            var owner = NewUser(0, r.OwnerEmail, r.OwnerName, "owner", r.OwnerPassword);
             var tenant = new Tenant { Name = Required(r.Name, "Name") };
             Apply(tenant, r);
             db.Tenants.Add(tenant);
             await db.SaveChangesAsync();
-            var owner = NewUser(tenant.Id, r.OwnerEmail, r.OwnerName, "owner", r.OwnerPassword);
+            owner.TenantId = tenant.Id;
             db.Users.Add(owner);
             await db.SaveChangesAsync();
             return Results.Ok(new { tenant, owner = User(owner) });

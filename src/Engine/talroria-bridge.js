@@ -71,6 +71,8 @@
       if (booted) return;
       booted = true;
       const s = Socket();
+      // A page that is already connected at boot (after linking, or a saved session) counts too.
+      wasReady = s.state === 'CONNECTED';
       s.on('change:state', () => {
         emit('state', { state: s.state });
         if (s.state === 'CONNECTED') wasReady = true;

@@ -51,6 +51,10 @@ public class NumbersTests(WaFixture app) : IClassFixture<WaFixture>
         using var restarted = app.WithWebHostBuilder(b => b.UseSetting("WhatsApp:AutoStart", "true"));
         var again = restarted.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri("https://localhost") });
         await WaFixture.Until(async () => await again.GetAsync("/api/wa/status").Ok(), s => s.GetProperty("status").GetString() == "Ready");
+
+        // The phone removes its linked devices: the saved session turns LoggedOut.
+        await wa.Post("control/unlink", new { phone = Phone });
+        await WaFixture.Until(async () => await again.GetAsync("/api/wa/status").Ok(), s => s.GetProperty("status").GetString() == "LoggedOut");
     }
 
     [Fact]

@@ -47,6 +47,10 @@ public class SaasGateTests(SaasFixture app) : IClassFixture<SaasFixture>
         // Signed in at once, inside the new workspace.
         await c.GetAsync("/api/contacts").Ok();
         await c.Post("/api/auth/signup", body with { workspace = "Other" }).Ok(409);
+        // A refused sign-up stores no workspace.
+        await c.Post("/api/auth/signup", body with { workspace = "Short", email = "short@shop.test", password = "abc" }).Ok(400);
+        var root = await SignIn(app.Client(), "root@platform.test", "root-pass-1");
+        Assert.DoesNotContain((await root.GetAsync("/api/admin/tenants").Ok()).EnumerateArray(), t => t.GetProperty("name").GetString() == "Short");
     }
 
     [Fact]
