@@ -30,7 +30,9 @@ public class NumbersTests(WaFixture app) : IClassFixture<WaFixture>
         var ready = await WaFixture.Until(() => app.Status(null), s => s.GetProperty("status").GetString() == "Ready");
         Assert.Equal(Phone + "@c.us", ready.GetProperty("me").GetProperty("wid").GetString());
 
-        var account = (await app.Api.GetAsync("/api/wa/accounts").Ok()).EnumerateArray().First(a => a.GetProperty("isDefault").GetBoolean());
+        // The number's phone and name are stored just after it turns Ready.
+        var account = await WaFixture.Until(async () => (await app.Api.GetAsync("/api/wa/accounts").Ok()).EnumerateArray().First(a => a.GetProperty("isDefault").GetBoolean()),
+            a => a.GetProperty("phone").ValueKind == JsonValueKind.String);
         Assert.Equal((Phone, "Shop"), (account.GetProperty("phone").GetString(), account.GetProperty("pushName").GetString()));
 
         // The chats and contacts arrive in the CRM as contacts.
