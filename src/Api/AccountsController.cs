@@ -29,9 +29,9 @@ public static class AccountsController
         {
             var tid = http.ResolveTenantId(tenant_id);
             if (tid is null) return Results.Problem("tenant not resolved", statusCode: 400);
-            // The session id depends only on the name, so two accounts with the same name get the
-            // same session id, and a rename through PATCH leaves it unchanged.
-            var sessionId = "acct_" + HashPrefix(input.Name);
+            // The session id is seeded with a fresh GUID, not the name, so two accounts with the
+            // same name never share a session; a rename through PATCH leaves it unchanged.
+            var sessionId = "acct_" + HashPrefix(Guid.NewGuid().ToString());
             var account = new Account
             {
                 TenantId = tid.Value,

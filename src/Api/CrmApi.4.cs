@@ -17,11 +17,11 @@ public static partial class CrmApi
         files.MapGet("/{id:long}", async (long id, CrmDb db, StorageService storage, bool? inline) =>
         {
             var d = await db.Documents.FindAsync(id);
-            // With inline=true the download name is passed as null, so the file is served without
-            // an attachment name and the browser may display it. Any other value, or none, sends
-            // it as a named download.
+            // With inline=true a type that ShowsInline allows is served without an attachment name,
+            // so the browser may display it. Any other type or value, or none, sends it as a
+            // named download.
             return d is null ? Results.NotFound()
-                : Results.File(storage.FullPath(d.StoredPath), d.MimeType, inline == true ? null : d.FileName);
+                : Results.File(storage.FullPath(d.StoredPath), d.MimeType, inline == true && ShowsInline(d.MimeType) ? null : d.FileName);
         });
 
         // Delete: remove the file blob and the DB row
@@ -261,10 +261,10 @@ public static partial class CrmApi
             // A running broadcast is left untouched, but the call still answers 204.
             if (await db.Broadcasts.AnyAsync(b => b.Id == id && b.Status == "running"))
                 return Results.NoContent();
-            // Recipients are deleted before the broadcast. The second delete re-checks the status
-            // so a broadcast that started in between is kept.
-            await db.BroadcastRecipients.Where(r => r.BroadcastId == id).ExecuteDeleteAsync();
-            await db.Broadcasts.Where(b => b.Id == id && b.Status != "running").ExecuteDeleteAsync();
+            // The broadcast delete re-checks the status so one that started in between is kept,
+            // and its recipients go only once the broadcast itself is gone.
+            if (await db.Broadcasts.Where(b => b.Id == id && b.Status != "running").ExecuteDeleteAsync() > 0)
+                await db.BroadcastRecipients.Where(r => r.BroadcastId == id).ExecuteDeleteAsync();
             return Results.NoContent();
         });
 
@@ -277,4 +277,12 @@ public static partial class CrmApi
                 stages = Stages.All, webhookEvents = WebhookService.EventNames };
         });
     }
+
+    /// <summary>
+    /// The uploaded types a browser displays without running script; HTML, SVG and the rest are
+    /// only sent as downloads, so an upload can't run script on the app's origin.
+    /// </summary>
+    private static bool ShowsInline(string mime) =>
+        (mime.StartsWith("image/") && !mime.StartsWith("image/svg")) || mime.StartsWith("video/")
+        || mime.StartsWith("audio/") || mime.StartsWith("application/pdf");
 }

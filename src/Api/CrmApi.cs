@@ -168,7 +168,8 @@ public static partial class CrmApi
             // "assigned" takes precedence; accountId is applied only when assigned is absent.
             if (assigned.HasValue) query = query.Where(c => c.AssignedAccountId == assigned);
             else if (accountId.HasValue) query = query.Where(c => c.AssignedAccountId == accountId);
-            if (!string.IsNullOrWhiteSpace(tag)) query = query.Where(c => c.Tags.Contains(tag));
+            // Matched as a whole entry of the comma-separated list, so "vip" doesn't match "vip2".
+            if (!string.IsNullOrWhiteSpace(tag)) query = query.Where(c => ("," + c.Tags.Replace(", ", ",") + ",").Contains("," + tag.Trim() + ","));
             if (!string.IsNullOrWhiteSpace(q))
             {
                 // The search term is lower-cased for the name match; the phone match uses the same
@@ -197,13 +198,16 @@ public static partial class CrmApi
                     .ThenByDescending(c => c.LastMessageAt),
                 "stage" => query.OrderBy(c => c.Stage)
                     .ThenByDescending(c => c.LastMessageAt),
-                _ => query.OrderByDescending(c => c.LastMessageAt),
+                _ => query.OrderByDescending(c => c.LastMessageAt).ThenByDescending(c => c.Id),
             };
             const int PageSize = 50;
-            // The cursor filters on Id, but the order comes from sortMode. Paging only stays
-            // consistent when Id order matches the chosen sort; with "stage" or "unread", rows
-            // past the cursor by Id can be skipped or repeated.
-            if (before.HasValue) orderedQuery = orderedQuery.Where(c => c.Id < before.Value);
+            // The cursor is the last contact of the previous page, found in the chosen sort order,
+            // so the next page starts right after it whatever the sort.
+            if (before.HasValue)
+            {
+                var ids = await orderedQuery.Select(c => c.Id).ToListAsync();
+                orderedQuery = orderedQuery.Skip(ids.IndexOf(before.Value) + 1);
+            }
             var q2 = orderedQuery.Take(PageSize);
             IEnumerable<object> list = await q2.ToListAsync();
             // The total is counted after the cursor filter, so it is the number of rows from this
@@ -236,7 +240,7 @@ public static partial class CrmApi
                 Phone = normalizedPhone,
                 Source = chatChannel,
                 ChatChannel = chatChannel,
-                Strategy = inp.Strategy!,
+                Strategy = inp.Strategy ?? CrmStrategies.Chatbot,
                 Stage = NormalizeStage(inp.Stage),
                 Score = inp.Score ?? 0,
                 Tags = inp.Tags ?? "",
@@ -585,9 +589,8 @@ public static partial class CrmApi
         api.MapPost("/rules/test", async (RuleTestInput inp, CrmDb db, SettingsService settings) =>
         {
             var s = await settings.Get();
-            // Only rules whose Enabled flag equals the global auto-reply switch are loaded. When
-            // the switch is off, this tests against the disabled rules.
-            var rules = await db.Rules.AsNoTracking().Where(r => r.Enabled == s.AutoRepliesEnabled).OrderByDescending(r => r.Priority).ToListAsync();
+            // Only enabled rules are loaded, whatever the global auto-reply switch says.
+            var rules = await db.Rules.AsNoTracking().Where(r => r.Enabled).OrderByDescending(r => r.Priority).ToListAsync();
             var m = MatchRule((inp.Text ?? "").ToLowerInvariant(), s.BotEnabled, rules);
             return new { fallback = m.fallback, rule = m.match, reply = m.reply, enabled = m.enabled };
         });
@@ -628,7 +631,7 @@ public static partial class CrmApi
         {
             var d = await db.Documents.FindAsync(id); if (d is null) return Results.NotFound();
             var bytes = await storage.Bytes(d); if (bytes is null) return Results.NotFound();
-            return Results.File(bytes, d.MimeType, download is true ? d.FileName : null);
+            return Results.File(bytes, d.MimeType, download is true || !ShowsInline(d.MimeType) ? d.FileName : null);
         });
 
         api.MapGet("/followups", async (CrmDb db, string? status, long? contactId) =>
@@ -711,6 +714,7 @@ public static partial class CrmApi
             if (FollowUps.HasContent(msg)) fup.Message = msg;
             if (FollowUps.HasTarget(contactId, inp.kind?.value))
             {
+                fup.ContactId = contactId;
                 fup.KindType = inp.kind?.type is "jid" ? "jid" : "phone";
                 fup.KindValue = inp.kind?.value?.Trim() ?? "";
             }
@@ -834,6 +838,10 @@ public static partial class CrmApi
         });
         api.MapPost("/broadcasts", async (BroadcastInput inp, CrmDb db) =>
         {
+            // Parsed with its offset and stored as UTC, as follow-up times are.
+            DateTimeOffset scheduledAt = default;
+            if (inp.scheduled_at is not null && !DateTimeOffset.TryParse(inp.scheduled_at, out scheduledAt))
+                return Results.BadRequest(new { detail = "Data de agendamento inválida." });
             var b = new Broadcast
             {
                 Name = inp.name ?? "Disparo sem nome",
@@ -852,7 +860,7 @@ public static partial class CrmApi
                     content = inp.content,
                     folderPath = inp.folderPath,
                 }),
-                ScheduledAt = inp.scheduled_at is not null ? DateTime.Parse(inp.scheduled_at) : null,
+                ScheduledAt = inp.scheduled_at is not null ? scheduledAt.UtcDateTime : null,
                 DelayMinMs = (int)(inp.delayMinMs ?? 8000),
                 DelayMaxMs = (int)(inp.delayMaxMs ?? 12000),
                 PauseEvery = (int)(inp.pauseEvery ?? 20),

@@ -139,15 +139,13 @@ public static class NumbersApi
         });
         api.MapPost("/wa/stop", async (EngineManager engines) =>
         {
-            // The null-forgiving operator means that with no default engine this throws a
-            // NullReferenceException, unlike /wa/start, which raises WaNotReadyException.
-            var engine = engines.Default!;
+            var engine = engines.Default ?? throw new WaNotReadyException(WaStatus.Stopped);
             await engine.StopAsync();
             return engine.Snapshot();
         });
         api.MapPost("/wa/logout", async (EngineManager engines) =>
         {
-            var engine = engines.Default!;
+            var engine = engines.Default ?? throw new WaNotReadyException(WaStatus.Stopped);
             await engine.LogoutAsync();
             return engine.Snapshot();
         });

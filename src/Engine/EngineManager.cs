@@ -162,6 +162,8 @@ public sealed class EngineManager : IAsyncDisposable
         // Find runs first so a request cannot remove another tenant's number.
         if (Find(accountId) is not null && _engines.TryRemove(accountId, out var e))
         {
+            // A removed default no longer counts, so Default falls back to another number.
+            _defaultOf.TryRemove(KeyValuePair.Create(TenantOf(accountId), accountId));
             // Logout precedes disposal so the session is ended while the browser still runs.
             await e.LogoutAsync();
             await e.DisposeAsync();

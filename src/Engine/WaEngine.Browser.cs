@@ -134,6 +134,8 @@ public sealed partial class WaEngine
         await _lifecycle.WaitAsync();
         try
         {
+            // Set to Stopped first so the disconnect handler does not report a failure while closing.
+            _status = WaStatus.Stopped;
             await CloseBrowserAsync();
             SetStatus(WaStatus.Stopped);
         }
@@ -339,8 +341,17 @@ public sealed partial class WaEngine
 
                 case "synced":
                     // Runs off the callback so the page is not blocked while OnSyncedAsync calls
-                    // back into it.
-                    _ = Task.Run(OnSyncedAsync);
+                    // back into it; a failing bridge call is reported instead of leaving the
+                    // engine in Syncing.
+                    _ = Task.Run(async () =>
+                    {
+                        try { await OnSyncedAsync(); }
+                        catch (Exception ex) when (ex is not TargetClosedException)
+                        {
+                            log.LogWarning(ex, "Attaching after sync failed");
+                            SetStatus(WaStatus.Failed, "Could not attach to WhatsApp Web: " + ex.Message);
+                        }
+                    });
                     break;
 
                 case "loading":

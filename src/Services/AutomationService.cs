@@ -307,9 +307,13 @@ public class AutomationService(IServiceScopeFactory scopes, SettingsService sett
                 Origin = "ai",
                 SimulateTyping = true
             });
+        var sentDocs = 0;
         if (s.AiCanSendDocuments)
             foreach (var did in decision.DocumentIds.Distinct().Where(id => docs.Any(d => d.Id == id)).Take(2))
+            {
                 await outbox.Value.SendAsync(new SendRequest { ContactId = c.Id, DocumentId = did, Origin = "ai" });
+                sentDocs++;
+            }
 
         // The contact may have changed while the model was answering: their latest state wins
         // over what the model remembers.
@@ -343,7 +347,7 @@ public class AutomationService(IServiceScopeFactory scopes, SettingsService sett
                 Note = "Scheduled by AI after the conversation",
                 CancelOnReply = true
             });
-        db.Activities.Add(new Activity { ContactId = c.Id, Kind = "ai", Text = "AI replied" + (decision.DocumentIds.Length > 0 ? " with documents" : "") });
+        db.Activities.Add(new Activity { ContactId = c.Id, Kind = "ai", Text = "AI replied" + (sentDocs > 0 ? " with documents" : "") });
         await db.SaveChangesAsync();
         await AfterContactChangeAsync(c, oldStage);
     }

@@ -138,6 +138,8 @@ public class BackupService : BackgroundService
 
             using (var proc = System.Diagnostics.Process.Start(psi)!)
             {
+                // A cancelled backup ends pg_dump too, before its temp folder is deleted.
+                using var kill = ct.Register(() => proc.Kill(true));
                 // Stderr is read to the end before waiting for exit, so pg_dump cannot block on a
                 // full stderr pipe while this side waits.
                 var err = await proc.StandardError.ReadToEndAsync(ct);
@@ -193,6 +195,8 @@ public class BackupService : BackgroundService
         }
         finally
         {
+            // A failed archive's .part file goes too; a finished one was already renamed.
+            try { foreach (var part in Directory.EnumerateFiles(Folder, "wacrm-backup-*.zip.part")) File.Delete(part); } catch { /* best effort */ }
             _gate.Release();
             // The temp folder goes whether the backup succeeded or not; a failed delete is ignored
             // so it cannot hide the original exception.

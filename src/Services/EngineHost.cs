@@ -9,11 +9,14 @@ public class EngineHost : IHostedService
     private readonly EngineManager _wa;
     private readonly WaEngineOptions _opt;
     private readonly ILogger<EngineHost> _log;
+    // Cancelled at host stop; the startup token only covers startup itself.
+    private readonly CancellationTokenSource _stop = new();
 
     public EngineHost(EngineManager wa, WaEngineOptions opt, ILogger<EngineHost> log) => (_wa, _opt, _log) = (wa, opt, log);
 
-    public Task StartAsync(CancellationToken ct)
+    public Task StartAsync(CancellationToken startup)
     {
+        var ct = _stop.Token;
         // Runs in the background so host startup is not held up by a database that is still coming
         // up.
         _ = Task.Run(async () =>
@@ -45,7 +48,12 @@ public class EngineHost : IHostedService
     }
 
     /// <summary>
-    /// Does not wait for the background loader; it only disposes the manager.
+    /// Does not wait for the background loader; it cancels its retries and starts, then disposes
+    /// the manager.
     /// </summary>
-    public async Task StopAsync(CancellationToken ct) => await _wa.DisposeAsync();
+    public async Task StopAsync(CancellationToken ct)
+    {
+        _stop.Cancel();
+        await _wa.DisposeAsync();
+    }
 }

@@ -40,7 +40,11 @@ public class IngestService(EngineManager wa, IServiceScopeFactory scopes,
                     if (m?.Id == null || m.ChatId == null) break;
                     // Own-message handling waits before storing, so it runs detached; inbound
                     // messages are awaited to keep their order per the event stream.
-                    if (m.FromMe) _ = Task.Run(() => HandleOwnAsync(ev.AccountId, m, ct), ct);
+                    if (m.FromMe) _ = Task.Run(async () =>
+                    {
+                        try { await HandleOwnAsync(ev.AccountId, m, ct); }
+                        catch (Exception ex) when (!ct.IsCancellationRequested) { log.LogError(ex, "Failed to store own message {Id}", m.Id); }
+                    }, ct);
                     else await HandleInboundAsync(ev.AccountId, m, ct);
                     break;
                 case "ack":
@@ -125,7 +129,8 @@ public class IngestService(EngineManager wa, IServiceScopeFactory scopes,
                 c.AccountId ??= accountId;
                 // Group names always come from the chat, but an existing contact's name is never
                 // replaced.
-                if (ch.IsGroup || c.Name == null) c.Name ??= ch.Name;
+                if (ch.IsGroup && ch.Name != null) c.Name = ch.Name;
+                else c.Name ??= ch.Name;
                 c.UnreadCount = ch.Unread;
                 // Chat timestamps only move forward, so an older value from the chat list never
                 // overwrites a time already set by a stored message. A zero timestamp means

@@ -107,7 +107,7 @@ public class OutboxService(
         };
 
         // Marked before typing and sending so the echo of this send is recognized as our own.
-        _inFlight[chatId] = DateTime.UtcNow;
+        var started = _inFlight[chatId] = DateTime.UtcNow;
         try
         {
             if (r.SimulateTyping && s.SimulateTyping)
@@ -143,12 +143,12 @@ public class OutboxService(
             log.LogWarning(ex, "send to {Chat} failed", chatId);
         }
 
-        // The engine records this same message as soon as whatsapp-web echoes it, usually before
-        // our call above returns. If that row already exists, clear the id on our copy so the
-        // same WhatsApp id isn't stored twice.
-        if (msg.WaMessageId is not null && await db.Messages.AnyAsync(m => m.WaMessageId == msg.WaMessageId, ct))
-            msg.WaMessageId = null;
-        db.Messages.Add(msg);
+        // The engine may record this same message when whatsapp-web echoes it, before our call
+        // above returns. If that row already exists it becomes this send's row, so the WhatsApp id
+        // is stored once and its acks still match.
+        var echoed = msg.WaMessageId is null ? null : await db.Messages.FirstOrDefaultAsync(m => m.WaMessageId == msg.WaMessageId, ct);
+        if (echoed is null) db.Messages.Add(msg);
+        else { echoed.Origin = msg.Origin; echoed.Status = msg.Status; echoed.MediaPath ??= msg.MediaPath; msg = echoed; }
         contact.AccountId = contact.AccountId ?? wa.AccountId;
         contact.LastMessageAt = msg.Timestamp;
         contact.LastOutboundAt = msg.Timestamp;
@@ -158,9 +158,10 @@ public class OutboxService(
         if (contact.Stage == "New" && msg.Status == "sent") contact.Stage = "Contacted";
         contact.UpdatedAt = DateTime.UtcNow;
         await db.SaveChangesAsync(ct);
-        // Cleared only after saving; if saving throws, the entry lingers until it is older than
-        // three minutes.
-        _inFlight.TryRemove(chatId, out _);
+        // Cleared only after saving, and only while it is still this send's mark, so a later send
+        // to the same chat keeps its own; if saving throws, the entry lingers until it is older
+        // than three minutes.
+        _inFlight.TryRemove(KeyValuePair.Create(chatId, started));
 
         await notify.Message(msg, contact);
         // Failed sends are rethrown here, so the webhook fires only for successful sends.

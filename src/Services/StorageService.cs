@@ -28,8 +28,9 @@ public class StorageService
     public string FullPath(string rel)
     {
         var p = Path.GetFullPath(Path.Combine(Root, rel));
-        // Rejects relative paths like "../x" that resolve outside Root after normalization.
-        if (!p.StartsWith(Root, StringComparison.OrdinalIgnoreCase)) throw new UnauthorizedAccessException();
+        // Rejects relative paths like "../x" that resolve outside Root after normalization; the
+        // trailing separator keeps a sibling folder such as "data-old" from passing as "data".
+        if (!p.StartsWith(Path.TrimEndingDirectorySeparator(Root) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new UnauthorizedAccessException();
         return p;
     }
 }

@@ -20,8 +20,8 @@ public class WebhookService : BackgroundService
 
     private const int Cap = 5000;
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly Channel<(long Tenant, string Event, object Data)> _queue =
-        Channel.CreateBounded<(long, string, object)>(new BoundedChannelOptions(Cap) { FullMode = BoundedChannelFullMode.DropOldest });
+    private readonly Channel<(long? Tenant, string Event, object Data)> _queue =
+        Channel.CreateBounded<(long?, string, object)>(new BoundedChannelOptions(Cap) { FullMode = BoundedChannelFullMode.DropOldest });
     private readonly IServiceScopeFactory _scopes;
     private readonly IHttpClientFactory _http;
     private readonly ILogger<WebhookService> _log;
@@ -34,14 +34,15 @@ public class WebhookService : BackgroundService
     }
 
     public void Publish(string evt, object data) =>
-        _queue.Writer.TryWrite((TenantScope.Current ?? 1, evt, data));
+        _queue.Writer.TryWrite((TenantScope.Current, evt, data));
 
     protected override async Task ExecuteAsync(CancellationToken ct)
     {
         await foreach (var (tenant, evt, data) in _queue.Reader.ReadAllAsync(ct))
         {
             // Each event is delivered under the workspace that was current when it was published,
-            // so only that workspace's webhooks are loaded.
+            // so only that workspace's webhooks are loaded; one published outside any workspace is
+            // refused by DeliverAsync.
             using var _ = TenantScope.Use(tenant);
             try { await DeliverAsync(evt, data, ct); }
             catch (Exception ex) when (!ct.IsCancellationRequested) { _log.LogWarning(ex, "webhook {Event}", evt); }

@@ -114,6 +114,11 @@ public class CrmApiTests(OwnerFixture app) : IClassFixture<OwnerFixture>
         await Api.DeleteAsync($"/api/files/{id}").Ok(204);
         await Api.GetAsync($"/api/files/{id}").Ok(404);
 
+        // A page uploaded as HTML is only ever a download, so it can't run on the app's origin.
+        var page = new MultipartFormDataContent { { new ByteArrayContent("<p>Hi</p>"u8.ToArray()) { Headers = { ContentType = new MediaTypeHeaderValue("text/html") } }, "file", "page.html" } };
+        var pageId = (await Api.PostAsync("/api/documents", page).Ok()).GetProperty("id").GetInt64();
+        Assert.Equal("page.html", (await Api.GetAsync($"/api/files/{pageId}?inline=true")).Content.Headers.ContentDisposition?.FileName);
+
         var t = await Api.Post("/api/templates", new { title = "Hello", body = "Hi {name}", category = "greet", shortcut = "/hi" }).Ok();
         var tid = t.GetProperty("id").GetInt64();
         await Api.Post($"/api/templates/{tid}", new { title = "Hello!", body = "Hi {first_name}", category = "greet", shortcut = "/hi" }).Ok();
