@@ -1,5 +1,0 @@
-namespace WaCrm.Api.Api;
-
-public static partial class CrmApi
-{
-}
