@@ -3,7 +3,6 @@ using WaCrm.Api.Api;
 using WaCrm.Api.Data;
 using WaCrm.Api.Engine;
 using WaCrm.Api.Services;
-using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.EntityFrameworkCore;

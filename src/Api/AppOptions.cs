@@ -1,5 +1,3 @@
-using System;
-
 namespace WaCrm.Api.Api;
 
 public class AppOptions

@@ -1,10 +1,6 @@
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
-using System.Runtime.CompilerServices;
 using System.Text;
 using WaCrm.Api.Data;
-using WaCrm.Api.Engine;
 using WaCrm.Api.Services;
 
 namespace WaCrm.Api.Api;
@@ -126,121 +122,83 @@ public static partial class CrmApi
         return v.Contains(',') || v.Contains('"') || v.Contains('\n') ? "\"" + v.Replace("\"", "\"\"") + "\"" : v;
     }
 
-    private static int ColumnIndex(string[] names, ref CrmApi.jo scope)
+    private static int ColumnIndex(string[] names, ref CsvHeader header)
     {
         // The result is the first header that matches any of the names, or -1 if none does.
-        return scope.head.FindIndex(new System.Predicate<string>(delegate (string h)
-        {
-            return names.Contains<string>(h);
-        }));
+        return header.head.FindIndex(h => names.Contains(h));
     }
 
     /// <summary>State of the CSV import's column lookup: the header row's names.</summary>
-    private struct jo
+    private struct CsvHeader
     {
         public List<string> head;
     }
 
-    [Serializable]
-    private sealed partial class Handlers
+    private sealed class Handlers
     {
-        public static readonly CrmApi.Handlers Instance = new CrmApi.Handlers();
+        public static readonly Handlers Instance = new();
 
-        internal async Task<Microsoft.AspNetCore.Http.IResult> GetContact(long id, CrmDb db)
+        internal async Task<IResult> GetContact(long id, CrmDb db)
         {
-            Contact contact = await db.Contacts.FindAsync(id);
-            Contact c = contact;
-            IResult result;
-            if (c == null)
-            {
-                result = Results.NotFound();
-            }
-            else
-            {
-                object value = Dto.Contact(c);
-                result = Results.Ok(value);
-            }
-
-            return result;
+            var c = await db.Contacts.FindAsync(id);
+            return c == null ? Results.NotFound() : Results.Ok(Dto.Contact(c));
         }
 
-        internal async Task<Microsoft.AspNetCore.Http.IResult> UpdateContact(long id, ContactInput r, CrmDb db, SettingsService ss, WebhookService hooks, Notifier notify)
+        internal async Task<IResult> UpdateContact(long id, ContactInput r, CrmDb db, SettingsService ss, WebhookService hooks, Notifier notify)
         {
-            Contact contact = await db.Contacts.FindAsync(id);
-            Contact c = contact;
-            IResult result;
-            if (c == null)
+            var c = await db.Contacts.FindAsync(id);
+            if (c == null) return Results.NotFound();
+            var s = await ss.GetAsync();
+            // The stage is captured before Apply so a change can be detected afterwards.
+            string old = c.Stage;
+            Apply(c, r, s);
+            await db.SaveChangesAsync();
+            // contact.updated fires on every successful update. lead.stage_changed fires only
+            // when the stage really changed, after its activity is saved.
+            hooks.Publish("contact.updated", Dto.Contact(c));
+            if (old != c.Stage)
             {
-                result = Results.NotFound();
-            }
-            else
-            {
-                AppSettings s = await ss.GetAsync();
-                // The stage is captured before Apply so a change can be detected afterwards.
-                string old = c.Stage;
-                CrmApi.Apply(c, r, s);
-                await db.SaveChangesAsync();
-                // contact.updated fires on every successful update. lead.stage_changed fires only
-                // when the stage really changed, after its activity is saved.
-                hooks.Publish("contact.updated", Dto.Contact(c));
-                if (old != c.Stage)
+                db.Activities.Add(new Activity
                 {
-                    db.Activities.Add(new Activity
-                    {
-                        ContactId = c.Id,
-                        Kind = "stage",
-                        Text = "Stage " + old + " → " + c.Stage
-                    });
-                    await db.SaveChangesAsync();
-                    hooks.Publish("lead.stage_changed", new
-                    {
-                        contact = Dto.Contact(c),
-                        from = old,
-                        to = c.Stage
-                    });
-                }
-
-                await notify.ContactChanged(c);
-                object value = Dto.Contact(c);
-                result = Results.Ok(value);
+                    ContactId = c.Id,
+                    Kind = "stage",
+                    Text = "Stage " + old + " → " + c.Stage
+                });
+                await db.SaveChangesAsync();
+                hooks.Publish("lead.stage_changed", new
+                {
+                    contact = Dto.Contact(c),
+                    from = old,
+                    to = c.Stage
+                });
             }
 
-            return result;
+            await notify.ContactChanged(c);
+            return Results.Ok(Dto.Contact(c));
         }
 
-        internal async Task<Microsoft.AspNetCore.Http.IResult> DeleteContact(long id, CrmDb db)
+        internal async Task<IResult> DeleteContact(long id, CrmDb db)
         {
             // Deletes straight in the database. A missing id still gives 204.
-            await Queryable.Where(db.Contacts, c => c.Id == id).ExecuteDeleteAsync();
+            await db.Contacts.Where(c => c.Id == id).ExecuteDeleteAsync();
             return Results.NoContent();
         }
 
-        internal async Task<Microsoft.AspNetCore.Http.IResult> SetBotPaused(long id, BotInput r, CrmDb db, Notifier notify)
+        internal async Task<IResult> SetBotPaused(long id, BotInput r, CrmDb db, Notifier notify)
         {
-            Contact contact = await db.Contacts.FindAsync(id);
-            Contact c = contact;
-            IResult result;
-            if (c == null)
+            var c = await db.Contacts.FindAsync(id);
+            if (c == null) return Results.NotFound();
+            c.BotPaused = r.Paused;
+            if (!r.Paused)
             {
-                result = Results.NotFound();
-            }
-            else
-            {
-                c.BotPaused = r.Paused;
-                if (!r.Paused)
-                {
-                    // Resuming also clears any timed pause. Otherwise the contact would stay
-                    // paused by the "paused" filter until that time passed.
-                    c.BotPausedUntil = null;
-                }
-
-                await db.SaveChangesAsync();
-                await notify.ContactChanged(c);
-                object value = Dto.Contact(c);
-                result = Results.Ok(value);
+                // Resuming also clears any timed pause. Otherwise the contact would stay
+                // paused by the "paused" filter until that time passed.
+                c.BotPausedUntil = null;
             }
 
-            return result;
+            await db.SaveChangesAsync();
+            await notify.ContactChanged(c);
+            return Results.Ok(Dto.Contact(c));
         }
 
         internal async Task<LeadInsight> Analyze(long id, AutomationService auto)

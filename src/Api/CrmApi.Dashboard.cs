@@ -1,14 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.AspNetCore.Diagnostics;
-using System.IO.Compression;
-using System.ComponentModel.DataAnnotations;
-using System.Security.Claims;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Authentication.Cookies;
-using PuppeteerSharp;
-using QRCoder;
-using Microsoft.AspNetCore.SignalR;
-using Microsoft.AspNetCore.HttpOverrides;
 using WaCrm.Api.Data;
 using WaCrm.Api.Services;
 using static WaCrm.Api.Services.Dto;

@@ -1,9 +1,4 @@
-using System.Security.Claims;
 using System.Text;
-using System.Text.Json;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Authentication.Cookies;
-using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using WaCrm.Api.Data;
 using WaCrm.Api.Engine;
@@ -57,8 +52,8 @@ public static partial class CrmApi
         {
             var s = await ss.GetAsync();
             var lines = (r.Csv ?? "").TrimStart('\uFEFF').Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Trim().Length > 0).ToList();
-            var scope = new jo { head = lines.Count == 0 ? [] : Csv(lines[0]).Select(h => h.Trim().ToLowerInvariant()).ToList() };
-            int Col(string name) => ColumnIndex([name], ref scope);
+            var header = new CsvHeader { head = lines.Count == 0 ? [] : Csv(lines[0]).Select(h => h.Trim().ToLowerInvariant()).ToList() };
+            int Col(string name) => ColumnIndex([name], ref header);
             int name = Col("name"), phone = Col("phone"), email = Col("email"), company = Col("company"), stage = Col("stage"),
                 tags = Col("tags"), deal = Col("deal_value"), externalRef = Col("external_ref"), optOut = Col("opt_out");
             if (phone < 0) return Results.BadRequest(new { error = "The CSV needs a header row with a phone column" });

@@ -1,5 +1,3 @@
-using WaCrm.Api.Data;
-using WaCrm.Api.Engine;
 using WaCrm.Api.Services;
 
 namespace WaCrm.Api.Api;

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Microsoft.AspNetCore.Http;
-
 namespace WaCrm.Api.Api;
 
 /// <summary>File send request: the file content travels as Base64, with an optional

@@ -1,5 +1,4 @@
 using System.Text;
-using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using WaCrm.Api.Data;
 using WaCrm.Api.Engine;

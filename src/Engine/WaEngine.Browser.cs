@@ -1,8 +1,5 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
-using System.Threading.Channels;
-using Microsoft.Extensions.Options;
 using PuppeteerSharp;
 using QRCoder;
 

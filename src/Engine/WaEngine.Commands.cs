@@ -1,9 +1,4 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
-using System.Threading.Channels;
-using Microsoft.Extensions.Options;
 using PuppeteerSharp;
-using QRCoder;
 
 namespace WaCrm.Api.Engine;
 

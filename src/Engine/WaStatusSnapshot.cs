@@ -1,5 +1,3 @@
-using WaCrm.Api.Data;
-
 namespace WaCrm.Api.Engine;
 
 /// <summary>
