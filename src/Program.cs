@@ -188,7 +188,7 @@ app.Use(async (ctx, next) =>
         return;
     }
 
-    var role = principal.FindFirstValue(System.Security.Claims.ClaimTypes.Role);
+    var role = principal.FindFirstValue(ClaimTypes.Role);
     var isRead = HttpMethods.IsGet(ctx.Request.Method);
     // Agents are refused any method on adminOnlyEvenToRead paths, and non-GET methods on adminOnly
     // paths. Only GET counts as a read here, so HEAD or OPTIONS from an agent on an adminOnly path
@@ -201,7 +201,7 @@ app.Use(async (ctx, next) =>
     }
 
     var db = ctx.RequestServices.GetRequiredService<CrmDb>();
-    long.TryParse(principal.FindFirstValue(System.Security.Claims.ClaimTypes.NameIdentifier), out var uid);
+    long.TryParse(principal.FindFirstValue(ClaimTypes.NameIdentifier), out var uid);
     bool allowed;
     using (TenantScope.Use(null))
     {

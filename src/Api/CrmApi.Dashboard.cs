@@ -26,20 +26,21 @@ public static partial class CrmApi
         // Uses the current offset for the whole seven days, so a day that crossed a
         // daylight-saving change buckets its messages one hour off at the day edges. Example:
         // UTC+2 gives 120, so 23:30 UTC lands on the next local day.
-        var offsetMinutes = tz.GetUtcOffset(DateTime.UtcNow).TotalMinutes;// 1 + 2: stage pass — count + deal value per stage via SQL.
+        var offsetMinutes = tz.GetUtcOffset(DateTime.UtcNow).TotalMinutes;
+        // Stage pass: count and deal value per stage, in SQL.
         var byStage = await db.Contacts.Where(c => !c.IsGroup)
             .GroupBy(c => c.Stage).Select(g => new { stage = g.Key, count = g.Count(), value = g.Sum(x => x.DealValue ?? 0m) }).ToListAsync();
-        // 3 + 4: volume, group by day in SQL.
-        var inboundRaw = await db.Messages.Where(m => m.Timestamp >= week)
+        // Volume, grouped by day in SQL.
+        var volumeByDay = await db.Messages.Where(m => m.Timestamp >= week)
             .GroupBy(m => new { d = m.Timestamp.AddMinutes(offsetMinutes).Date, m.FromMe })
-            .Select(g => new { day = g.Key.d, fromMe = g.Key.FromMe, count = g.Count() }).ToListAsync();// 3: surfaced-from-origin breakdown.
+            .Select(g => new { day = g.Key.d, fromMe = g.Key.FromMe, count = g.Count() }).ToListAsync();
         // Counts only outbound messages from the seven-day window, grouped by origin.
         var originCounts = await db.Messages.Where(m => m.FromMe && m.Timestamp >= week)
             .GroupBy(m => m.Origin).Select(g => new { origin = g.Key, count = g.Count() }).ToListAsync();
-        // 5: Top leads to act on — engaged, in-pipeline, not lost (a lead sitting in "Won" isn't a prospect). SQL order +Take.
+        // Top leads to act on — engaged, in-pipeline, not lost (a lead sitting in "Won" isn't a prospect). SQL order +Take.
         var topLeads = await db.Contacts.Where(c => !c.IsGroup && c.LeadScore != null && c.Stage != "Won" && c.Stage != "Lost")
             .OrderByDescending(c => c.LeadScore).Take(8).ToListAsync();
-        // 6: customers who wrote last and are still waiting, longest-waiting first.
+        // Customers who wrote last and are still waiting, longest-waiting first.
         var attention = await db.Contacts.Where(c => !c.IsGroup && c.LastInboundAt != null
             && (c.LastOutboundAt == null || c.LastInboundAt > c.LastOutboundAt))
             .OrderBy(c => c.LastInboundAt).Take(8).ToListAsync();
@@ -70,7 +71,7 @@ public static partial class CrmApi
             inPipeline,
             wonValue,
             stages = byStage,
-            volume = inboundRaw,
+            volume = volumeByDay,
             originMix = originCounts,
             topLeads = topLeads.Select(Contact),
             attention = attention.Select(Contact),

@@ -35,9 +35,9 @@ public static partial class CrmApi
             return Results.NoContent();
         });
 
-        var down = app.MapGroup("/follow-ups");
+        var followUps = app.MapGroup("/follow-ups");
 
-        down.MapGet("/", async (CrmDb db, string? status, long? contactId) =>
+        followUps.MapGet("/", async (CrmDb db, string? status, long? contactId) =>
         {
             var q = db.FollowUps.Include(f => f.Contact).AsQueryable();
             if (!string.IsNullOrEmpty(status)) q = q.Where(f => f.Status == status);
@@ -51,7 +51,7 @@ public static partial class CrmApi
                 f.CancelOnReply, f.Origin, f.SequenceId, f.SequenceStep, f.SentAt, f.Error, f.CreatedAt });
         });
 
-        down.MapPost("/", async (FollowUpInput r, CrmDb db) =>
+        followUps.MapPost("/", async (FollowUpInput r, CrmDb db) =>
         {
             // A follow-up needs at least one of message text, an AI-written message or a document.
             // Whitespace-only text counts as no message.
@@ -68,7 +68,7 @@ public static partial class CrmApi
         });
 
         // Edit; anything not yet sent goes back to pending
-        down.MapPost("/{id:long}", async (long id, FollowUpInput r, CrmDb db) =>
+        followUps.MapPost("/{id:long}", async (long id, FollowUpInput r, CrmDb db) =>
         {
             var f = await db.FollowUps.FindAsync(id);
             if (f is null) return Results.NotFound();
@@ -83,14 +83,14 @@ public static partial class CrmApi
             await db.SaveChangesAsync();
             return Results.Ok(new { f.Id });
         });
-        down.MapPost("/{id:long}/cancel", async (long id, CrmDb db) =>
+        followUps.MapPost("/{id:long}/cancel", async (long id, CrmDb db) =>
         {
             // Only pending rows change. A missing or non-pending id still gets 200.
             await db.FollowUps.Where(f => f.Id == id && f.Status == "pending")
                 .ExecuteUpdateAsync(s => s.SetProperty(f => f.Status, "cancelled"));
             return Results.Ok();
         });
-        down.MapPost("/{id:long}/resume", async (long id, CrmDb db) =>
+        followUps.MapPost("/{id:long}/resume", async (long id, CrmDb db) =>
         {
             // Any row that is not sent, including cancelled ones, becomes pending and is due
             // immediately.

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel.DataAnnotations;
+using System.Linq.Expressions;
 
 namespace WaCrm.Api.Data;
 
@@ -96,19 +97,19 @@ public class CrmDb : DbContext
         {
             // Filter lambda per entity: e => CurrentTenantId == null || (long?)e.TenantId ==
             // CurrentTenantId. A null workspace disables scoping and returns every row.
-            var p = System.Linq.Expressions.Expression.Parameter(t.ClrType, "e");
+            var p = Expression.Parameter(t.ClrType, "e");
             // Reads the property through a constant of this context, so EF Core treats it as a
             // parameter and reevaluates it per query instead of baking in one value.
-            var cur = System.Linq.Expressions.Expression.Property(
-                System.Linq.Expressions.Expression.Constant(this), nameof(CurrentTenantId));
-            var body = System.Linq.Expressions.Expression.OrElse(
-                System.Linq.Expressions.Expression.Equal(cur, System.Linq.Expressions.Expression.Constant(null, typeof(long?))),
-                System.Linq.Expressions.Expression.Equal(
-                    System.Linq.Expressions.Expression.Convert(System.Linq.Expressions.Expression.Property(p, nameof(ITenantOwned.TenantId)), typeof(long?)),
+            var cur = Expression.Property(
+                Expression.Constant(this), nameof(CurrentTenantId));
+            var body = Expression.OrElse(
+                Expression.Equal(cur, Expression.Constant(null, typeof(long?))),
+                Expression.Equal(
+                    Expression.Convert(Expression.Property(p, nameof(ITenantOwned.TenantId)), typeof(long?)),
                     cur));
             // This replaces any earlier query filter on the type, so a second filter on a
             // tenant-owned entity would silently drop this one.
-            t.SetQueryFilter(System.Linq.Expressions.Expression.Lambda(body, p));
+            t.SetQueryFilter(Expression.Lambda(body, p));
         }
     }
 

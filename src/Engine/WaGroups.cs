@@ -60,7 +60,7 @@ public record WaHealth
     /// Defaults to an empty array so callers can iterate without a null check when the field is
     /// absent; an explicit JSON null still overwrites it with null.
     /// </summary>
-    [JsonPropertyName("missing")] public string[] Missing { get; init; } = System.Array.Empty<string>();
+    [JsonPropertyName("missing")] public string[] Missing { get; init; } = Array.Empty<string>();
 }
 
 /// <summary>Mídia retornada pelo download (base64 + mimetype).</summary>

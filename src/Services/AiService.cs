@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Anthropic;
 using Anthropic.Models.Beta.Messages;
 using WaCrm.Api.Data;
@@ -9,53 +10,53 @@ namespace WaCrm.Api.Services;
 /// <summary>What the assistant decided after reading the conversation.</summary>
 public record AiDecision
 {
-    [System.Text.Json.Serialization.JsonPropertyName("reply")]
+    [JsonPropertyName("reply")]
     public string Reply { get; init; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("document_ids")]
+    [JsonPropertyName("document_ids")]
     public long[] DocumentIds { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("stage")]
+    [JsonPropertyName("stage")]
     public string? Stage { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("tags")]
+    [JsonPropertyName("tags")]
     public string[] Tags { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("handoff")]
+    [JsonPropertyName("handoff")]
     public bool Handoff { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("handoff_reason")]
+    [JsonPropertyName("handoff_reason")]
     public string? HandoffReason { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("follow_up_hours")]
+    [JsonPropertyName("follow_up_hours")]
     public double? FollowUpHours { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("follow_up_message")]
+    [JsonPropertyName("follow_up_message")]
     public string? FollowUpMessage { get; init; }
 }
 
 /// <summary>Internal analysis of a conversation.</summary>
 public record LeadInsight
 {
-    [System.Text.Json.Serialization.JsonPropertyName("summary")]
+    [JsonPropertyName("summary")]
     public string Summary { get; init; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("score")]
+    [JsonPropertyName("score")]
     public int Score { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("stage")]
+    [JsonPropertyName("stage")]
     public string? Stage { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("next_action")]
+    [JsonPropertyName("next_action")]
     public string NextAction { get; init; } = "";
 
-    [System.Text.Json.Serialization.JsonPropertyName("tags")]
+    [JsonPropertyName("tags")]
     public string[] Tags { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("follow_up_hours")]
+    [JsonPropertyName("follow_up_hours")]
     public double? FollowUpHours { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("follow_up_message")]
+    [JsonPropertyName("follow_up_message")]
     public string? FollowUpMessage { get; init; }
 }
 
@@ -286,8 +287,7 @@ public class AiService
         var user = Transcript(c, history) + "\n"
             + (string.IsNullOrWhiteSpace(instruction) ? "Write our next WhatsApp message to this customer." : "Write our next WhatsApp message to this customer. Owner's instruction: " + instruction)
             + "\nReturn only the message text, nothing else.";
-        var raw = await CallAsync(SystemPrompt(s, docs), user, Effort.Low, null, ct: ct);
-        return raw;
+        return await CallAsync(SystemPrompt(s, docs), user, Effort.Low, null, ct: ct);
     }
 
     /// <summary>Internal score, summary and next action for a lead.</summary>
@@ -306,8 +306,7 @@ public class AiService
     {
         var s = await settings.GetAsync();
         var user = $"<text>{text}</text>\nRewrite the text above as a WhatsApp message. Instruction: {instruction}\nReturn only the rewritten text.";
-        var raw = await CallAsync(SystemPrompt(s, []), user, Effort.Low, null, ct: ct);
-        return raw;
+        return await CallAsync(SystemPrompt(s, []), user, Effort.Low, null, ct: ct);
     }
 
     /// <summary>Checks the API key and model work.</summary>
@@ -315,7 +314,6 @@ public class AiService
     {
         // This bypasses SystemPrompt and uses a 200-token cap so the check stays cheap, but it
         // still goes through ClientAsync and therefore fails when AI is off or no key is set.
-        var r = await CallAsync("You are a connectivity check.", "Reply with exactly: OK", Effort.Low, null, 200, ct);
-        return r;
+        return await CallAsync("You are a connectivity check.", "Reply with exactly: OK", Effort.Low, null, 200, ct);
     }
 }

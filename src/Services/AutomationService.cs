@@ -1,7 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using System.Collections.Concurrent;
+using System.Text;
 using System.Text.RegularExpressions;
 using WaCrm.Api.Data;
+using WaCrm.Api.Engine;
 
 namespace WaCrm.Api.Services;
 
@@ -12,7 +14,7 @@ namespace WaCrm.Api.Services;
 /// </summary>
 public class AutomationService(IServiceScopeFactory scopes, SettingsService settings, AiService ai,
     Lazy<OutboxService> outbox, Notifier notify, WebhookService hooks,
-    WaCrm.Api.Engine.EngineManager wa, ILogger<AutomationService> log)
+    EngineManager wa, ILogger<AutomationService> log)
 {
     /// <summary>Per-contact debounce: only the latest inbound message in a burst gets a reply.</summary>
     private readonly ConcurrentDictionary<long, long> _latest = new();
@@ -69,7 +71,7 @@ public class AutomationService(IServiceScopeFactory scopes, SettingsService sett
         history.Reverse();
         // The customer's latest thought may be several bubbles ("اهلا"/"حاب اشترك اليوم" — that's
         // how a lot of Arabic speakers write), so judge the whole run of messages.
-        var latest = Enumerable.Reverse(Enumerable.TakeWhile(history.AsEnumerable().Reverse(), m => !m.FromMe)).ToList();
+        var latest = history.AsEnumerable().Reverse().TakeWhile(m => !m.FromMe).Reverse().ToList();
         if (latest.Count == 0) return;
         var text = string.Join("\n", latest.Select(m => m.Body)).Trim();
 
@@ -190,7 +192,7 @@ public class AutomationService(IServiceScopeFactory scopes, SettingsService sett
     /// </summary>
     public static string NormalizeText(string s)
     {
-        var b = new System.Text.StringBuilder(s.Length);
+        var b = new StringBuilder(s.Length);
         foreach (var ch in s.Trim().ToLowerInvariant())
         {
             // Harakat, superscript alef and tatweel are dropped outright, so the result can be

@@ -80,9 +80,9 @@ public class OutboxService(
         var mime = r.MimeType;
         string? storedRel = null;
         Document? doc = null;
-        if (r.DocumentId is { } docId2)
+        if (r.DocumentId is { } docId)
         {
-            doc = await db.Documents.FirstOrDefaultAsync(d => d.Id == docId2, ct) ?? throw new KeyNotFoundException("Document not found");
+            doc = await db.Documents.FirstOrDefaultAsync(d => d.Id == docId, ct) ?? throw new KeyNotFoundException("Document not found");
             // Stored documents are read through FullPath, which keeps reads inside the storage
             // root.
             bytes = await File.ReadAllBytesAsync(storage.FullPath(doc.StoredPath), ct);

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using WaCrm.Api.Data;
@@ -11,9 +13,9 @@ public class SettingsService
 {
     private const string AppKey = "app", AiKey = "ai_key";
     private readonly IServiceScopeFactory _scopes;
-    private readonly Microsoft.AspNetCore.DataProtection.IDataProtector _protector;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<long, AppSettings> _cache = new();
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<long, string?> _aiKeys = new();
+    private readonly IDataProtector _protector;
+    private readonly ConcurrentDictionary<long, AppSettings> _cache = new();
+    private readonly ConcurrentDictionary<long, string?> _aiKeys = new();
 
     /// <summary>
     /// Code running outside any workspace scope is treated as client 1, so it reads and writes the
@@ -21,13 +23,13 @@ public class SettingsService
     /// </summary>
     private static long Tenant => TenantScope.Current ?? 1;
 
-    public SettingsService(IServiceScopeFactory scopes, Microsoft.AspNetCore.DataProtection.IDataProtectionProvider dp)
+    public SettingsService(IServiceScopeFactory scopes, IDataProtectionProvider dp)
     {
         _scopes = scopes;
         _protector = dp.CreateProtector("WaCrm.AiKey");
     }
 
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public async Task<AppSettings> GetAsync()
     {
@@ -40,7 +42,7 @@ public class SettingsService
         var row = await db.Settings.AsNoTracking().FirstOrDefaultAsync(x => x.Key == AppKey);
         var s = row is null
             ? new AppSettings()
-            : System.Text.Json.JsonSerializer.Deserialize<AppSettings>(row.Value, Json) ?? new AppSettings();
+            : JsonSerializer.Deserialize<AppSettings>(row.Value, Json) ?? new AppSettings();
         _cache[Tenant] = s;
         return s;
     }
@@ -51,7 +53,7 @@ public class SettingsService
         using var scope = _scopes.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<CrmDb>();
         var row = await db.Settings.FirstOrDefaultAsync(x => x.Key == AppKey);
-        var json = System.Text.Json.JsonSerializer.Serialize(s, Json);
+        var json = JsonSerializer.Serialize(s, Json);
         if (row is null) db.Settings.Add(new Setting { Key = AppKey, Value = json });
         else row.Value = json;
         await db.SaveChangesAsync();
